@@ -38,6 +38,7 @@ namespace Example
             searchDirs.Add(Paths.PatcherPluginPath);
             searchDirs.Add(Paths.PluginPath);
             AssemblyLoadContext.Default.Resolving += Resolve;
+            Directory.CreateDirectory(Paths.PluginPath);
             RunPatchers();
             LoadPlugins();
         }
@@ -87,7 +88,6 @@ namespace Example
         /// <summary>The chainloader: plugins sorted by GUID, then by their dependencies.</summary>
         private static void LoadPlugins()
         {
-            Directory.CreateDirectory(Paths.PluginPath);
             Dictionary<string, Type> plugins = new Dictionary<string, Type>();
             foreach (string file in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
