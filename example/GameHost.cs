@@ -100,7 +100,6 @@ namespace Example
                     if (meta == null) continue;
                     if (plugins.ContainsKey(meta.GUID)) { log.LogWarning("Skipping duplicate plugin " + meta.GUID + " in " + file); continue; }
                     plugins[meta.GUID] = type;
-                    Chainloader.PluginInfos.Remove(meta.GUID);
                 }
             }
 

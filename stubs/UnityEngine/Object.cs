@@ -199,13 +199,11 @@ namespace UnityEngine
             copy.layer = layer; copy.tag = tag;
             copy.transform.CopyFrom(transform);
             if (parent != null) copy.transform.SetParent(parent, false);
-            Dictionary<Object, Object> map = new Dictionary<Object, Object> { { this, copy }, { transform, copy.transform } };
             foreach (Component c in components.Where(c => !(c is Transform)))
             {
                 Component cc = (Component)c.CloneObject();
                 cc.gameObject = copy;
                 copy.components.Add(cc);
-                map[c] = cc;
             }
             foreach (Transform child in transform.Children.ToArray()) child.gameObject.Clone(copy.transform);
             foreach (Component cc in copy.components.ToArray()) if (cc is MonoBehaviour m) m.OnAdded();
