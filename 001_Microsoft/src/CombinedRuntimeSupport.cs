@@ -66,6 +66,8 @@ using UnityEngine;
             Logger.LogInfo("Installed Starstorm healthbar, expired orb target and absent interactable-pool guards.");
             Logger.LogInfo("Installed Starstorm missing difficulty cleanup guard; all registered difficulty resets retained.");
         }
+        private static bool PreviewReady(SurvivorMannequinSlotController __instance) =>
+            survivor.GetValue(__instance) != null && loadout.GetValue(__instance) != null;
         /// <summary>
         /// Returning false skips MakeThicc. A body without a model transform is skipped, and a
         /// model without a HuntressArmature child runs unchanged. A Huntress model runs only when

@@ -1,0 +1,50 @@
+// Stand-in for the content mod Starstorm2 (not the real mod): the Birthright Chimera health-bar
+// segments, Erratic Gadget's extra lightning strike, and the Ethereal difficulty reset.
+using System;
+using System.Collections.Generic;
+using BepInEx;
+using RoR2;
+using RoR2.Orbs;
+using UnityEngine;
+
+namespace SS2
+{
+    [BepInPlugin("com.TeamMoonstorm.Starstorm2", "Starstorm 2", "1.0.0")]
+    public partial class SS2Main : BaseUnityPlugin { }
+
+    public static partial class EtherealDifficulty
+    {
+        /// <summary>Stand-in only: the difficulties Ethereal raised, and the scaling each had before.</summary>
+        public static readonly List<DifficultyDef> difficulties = new List<DifficultyDef>();
+        public static readonly List<float> originalScaling = new List<float>();
+        public static void ResetAll()
+        {
+            for (int i = 0; i < difficulties.Count; i++) difficulties[i].scalingValue = originalScaling[i];
+        }
+    }
+}
+
+namespace SS2.Items
+{
+    public static partial class BirthrightChimeraHelper
+    {
+        public static ItemDef itemDef;
+        /// <summary>Stand-in only: the health-bar segments shown after the last update.</summary>
+        public static int barSegments;
+        private static void HealthBarOnUpdateBarInfos(Inventory inventory)
+        {
+            barSegments = inventory.GetItemCountEffective(itemDef);
+        }
+    }
+
+    public partial class ErraticGadget
+    {
+        /// <summary>Stand-in only: where the gadget's second strikes landed.</summary>
+        public readonly List<Vector3> extraStrikes = new List<Vector3>();
+        private void SimpleLightningStrikeOrb_OnArrival(Action<SimpleLightningStrikeOrb> orig, SimpleLightningStrikeOrb self)
+        {
+            orig(self);
+            extraStrikes.Add(self.target.transform.position);
+        }
+    }
+}
