@@ -1,0 +1,23 @@
+// Stand-in for the modding API R2API (not the real mod): the network-compatibility attribute and
+// prefab cloning.
+using System;
+using BepInEx;
+using UnityEngine;
+
+namespace R2API
+{
+    [BepInPlugin("com.bepis.r2api", "R2API", "1.0.0")]
+    public partial class R2API : BaseUnityPlugin { }
+}
+
+namespace R2API.Utils
+{
+    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
+
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly)]
+    public partial class NetworkCompatibilityAttribute : Attribute
+    {
+        public CompatibilityLevel CompatibilityLevel { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel compatibility) { CompatibilityLevel = compatibility; }
+    }
+}
