@@ -133,6 +133,7 @@ namespace UnityEngine
         {
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.gameObject = this;
+            if (c is RectTransform rect && transform != null) { rect.CopyFrom(transform); components.Remove(transform); transform = rect; }
             components.Add(c);
             if (c is MonoBehaviour m) m.OnAdded();
             return c;
