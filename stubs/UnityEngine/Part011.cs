@@ -1,4 +1,4 @@
-// Stand-in for the engine's UI canvas and TextMeshPro text (not the real engine): plain state
+// Stand-in for the engine's UI canvas, TextMeshPro text and colliders (not the real engine): plain state
 // holders that a test can read back; nothing is drawn.
 using UnityEngine;
 using UnityEngine.UI;
@@ -56,4 +56,9 @@ namespace TMPro
     }
 
     public partial class TextMeshProUGUI : TMP_Text { }
+}
+
+namespace UnityEngine
+{
+    public partial class Collider : Component { public bool enabled { get; set; } = true; }
 }
