@@ -19,6 +19,16 @@ namespace CommandQueue
         public static void HandleCommandDisplayBegin(Action<PickupPickerController> orig, PickupPickerController self) { orig(self); }
     }
 
+    public static partial class QueueDisplay
+    {
+        /// <summary>Shows the icon of a queued pickup in its slot.</summary>
+        public static void SetIcon(UnityEngine.UI.Image image, PickupIndex pickup)
+        {
+            PickupDef def = PickupCatalog.GetPickupDef(pickup);
+            image.sprite = def.iconSprite;
+        }
+    }
+
     public static partial class QueueManager
     {
         private static readonly Dictionary<ItemTier, List<PickupIndex>> queues = new Dictionary<ItemTier, List<PickupIndex>>();
