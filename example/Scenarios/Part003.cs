@@ -1,5 +1,5 @@
-// The command queue's part for 003 QueueIconSupport: it asks for a pickup's icon in one of its
-// queue slots; the asset system completes icon loads now (held icons) or later (loaded ones).
+// The command queue's part for 003 QueueIconSupport: it shows a pickup's icon in one of its queue
+// slots (through QueueIconSupport once 006 has patched it); the asset system completes icon loads now (held icons) or later (loaded ones).
 using System;
 using System.Linq;
 using System.Reflection;
@@ -11,10 +11,13 @@ namespace Example.Scenarios
 {
     public static class Part003
     {
+        /// <summary>The command queue shows the pickup in a slot; 006's command-icons rule makes it call
+        /// QueueIconSupport.SetPickupIcon.</summary>
         public static void SetPickupIcon(Image image, PickupDef pickup)
         {
-            Type support = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("QueueIconSupport", false)).First(t => t != null);
-            try { support.GetMethod("SetPickupIcon").Invoke(null, new object[] { image, pickup }); }
+            PickupIndex index = pickup.pickupIndex != PickupIndex.none ? pickup.pickupIndex : PickupCatalog.Register(pickup);
+            Type display = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("CommandQueue.QueueDisplay", false)).First(t => t != null);
+            try { display.GetMethod("SetIcon").Invoke(null, new object[] { image, index }); }
             catch (TargetInvocationException e) { throw e.InnerException; }
         }
 
