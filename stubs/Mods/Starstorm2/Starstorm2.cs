@@ -1,5 +1,6 @@
 // Stand-in for the content mod Starstorm2 (not the real mod): the Birthright Chimera health-bar
-// segments, Erratic Gadget's extra lightning strike, and the Ethereal difficulty reset.
+// segments, Erratic Gadget's extra lightning strike, the Ethereal difficulty reset, and the special
+// teleporters' model extension.
 using System;
 using System.Collections.Generic;
 using BepInEx;
@@ -45,6 +46,19 @@ namespace SS2.Items
         {
             orig(self);
             extraStrikes.Add(self.target.transform.position);
+        }
+    }
+}
+
+namespace SS2
+{
+    /// <summary>The model extension Starstorm adds to special teleporters.</summary>
+    public partial class TeleporterUpgradeController : UnityEngine.MonoBehaviour
+    {
+        public static void TeleporterInteractionAwakeAddFieldAcceleratorTeleporter(System.Action<RoR2.TeleporterInteraction> orig, RoR2.TeleporterInteraction self)
+        {
+            orig(self);
+            self.gameObject.AddComponent<TeleporterUpgradeController>();
         }
     }
 }
