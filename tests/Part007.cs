@@ -27,6 +27,17 @@ namespace Pack.Tests
         }
 
         [Fact]
+        public void DestroyingThePluginRestoresNativeDropsAndAwakeReinstalls()
+        {
+            _ = Game.Instance;
+            object plugin = BepInEx.Bootstrap.Chainloader.PluginInfos["LocalMods.JunkDroneRandomItems"].Instance;
+            Game.Call(plugin, "OnDestroy");
+            Assert.Equal("command", Part007.Drop("drone", true, true));
+            Game.Call(plugin, "Awake");
+            Assert.Equal("item", Part007.Drop("drone", true, true));
+        }
+
+        [Fact]
         public void CommandRuleAndLayoutRefusal()
         {
             Type plugin = Game.Type("JunkDroneRandomItems");
