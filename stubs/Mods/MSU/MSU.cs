@@ -1,5 +1,6 @@
 // Stand-in for the mod framework MSU (not the real mod): item-tier pickup displays with a helper
-// that owns a custom model, and custom interactables added to a director pool's categories.
+// that owns a custom model, and custom interactables added to a director pool's or a stage's
+// categories.
 using System.Collections.Generic;
 using BepInEx;
 using RoR2;
@@ -45,6 +46,18 @@ namespace MSU
         private static void AddCustomInteractables(DccsPool pool)
         {
             foreach (DccsPool.Category category in pool.poolCategories) addedTo.Add(pool.name + "/" + category.name);
+        }
+    }
+}
+
+namespace MSU
+{
+    public static partial class InteractableModule
+    {
+        /// <summary>Adds a custom interactable's card to the category of that name in a stage's selection.</summary>
+        public static bool AddCustomInteractable(string category, DirectorCardCategorySelection selection)
+        {
+            return System.Array.Exists(selection.categories, c => c.name == category);
         }
     }
 }

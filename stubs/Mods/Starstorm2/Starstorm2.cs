@@ -1,6 +1,6 @@
 // Stand-in for the content mod Starstorm2 (not the real mod): the Birthright Chimera health-bar
 // segments, Erratic Gadget's extra lightning strike, the Ethereal difficulty reset, and the special
-// teleporters' model extension.
+// teleporters' model extension, trade offers and the storm objective text.
 using System;
 using System.Collections.Generic;
 using BepInEx;
@@ -59,6 +59,39 @@ namespace SS2
         {
             orig(self);
             self.gameObject.AddComponent<TeleporterUpgradeController>();
+        }
+    }
+}
+
+namespace SS2
+{
+    /// <summary>A trader's offer: distinct pickups drawn from its pool.</summary>
+    public partial class TradeDef
+    {
+        public RoR2.PickupIndex[] pool = new RoR2.PickupIndex[0];
+        public RoR2.PickupIndex[] GenerateUniquePickups(int count, RoR2.Xoroshiro128Plus rng)
+        {
+            var offers = new System.Collections.Generic.List<RoR2.PickupIndex>(pool);
+            while (offers.Count > count) offers.RemoveAt(rng.RangeInt(0, offers.Count));
+            return offers.ToArray();
+        }
+    }
+}
+
+namespace SS2.Components
+{
+    public partial class StormController : UnityEngine.MonoBehaviour
+    {
+        public static StormController instance;
+        public int stormLevel;
+
+        public partial class StormObjectiveTracker
+        {
+            public string GenerateString()
+            {
+                StormController storm = instance;
+                return "Storm level " + storm.stormLevel;
+            }
         }
     }
 }
