@@ -20,7 +20,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 [BepInPlugin("ClientSideRepairs.MiniMapDlcSupport", "Mini Map Ping Icons", "1.4.4")]
-[BepInDependency("MiniMap", DependencyFlags.HardDependency)]
+[BepInDependency("MiniMap", BepInDependency.DependencyFlags.HardDependency)]
 public class MiniMapDlcSupport : BaseUnityPlugin
 {
     Harmony harmony;

@@ -106,3 +106,44 @@ namespace KinematicCharacterController
         }
     }
 }
+
+namespace RoR2
+{
+    public partial class PingInfoProvider : MonoBehaviour { public Sprite pingIconOverride; }
+    public partial class PressurePlateController : MonoBehaviour { private bool switchDown; }
+    public partial class DroneCombinerController : MonoBehaviour { private bool _isBusy; }
+    public partial class DroneScrapperController : MonoBehaviour { }
+}
+
+namespace RoR2
+{
+    public enum Interactability { Disabled, ConditionsNotMet, Available }
+    public partial interface IInteractable { }
+
+    public partial class GenericInteraction : MonoBehaviour, IInteractable
+    {
+        public Interactability interactability = Interactability.Available;
+        public string contextToken;
+    }
+
+    public partial class PurchaseInteraction : IInteractable { }
+    public partial class DroneScrapperPickerController : MonoBehaviour { public bool available = true; }
+
+    public static partial class InstanceTracker
+    {
+        public static List<T> GetInstancesList<T>() where T : MonoBehaviour { return new List<T>(Object.FindObjectsOfType<T>()); }
+    }
+}
+
+namespace RoR2.UI
+{
+    public partial class PingIndicator : MonoBehaviour
+    {
+        /// <summary>The icon a ping on this object shows: its own override, else none.</summary>
+        public static Sprite GetInteractableIcon(GameObject gameObject)
+        {
+            PingInfoProvider info = gameObject ? gameObject.GetComponent<PingInfoProvider>() : null;
+            return info ? info.pingIconOverride : null;
+        }
+    }
+}

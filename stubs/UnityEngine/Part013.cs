@@ -72,3 +72,21 @@ namespace UnityEngine.AddressableAssets
         public static void Release<T>(AsyncOperationHandle<T> handle) { if (handle.operation != null) handle.operation.released = true; }
     }
 }
+
+namespace UnityEngine
+{
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FindObjectsSortMode { None, InstanceID }
+
+    public partial class Texture { public FilterMode filterMode { get; set; } }
+
+    public partial class Texture2D
+    {
+        public void SetPixels32(Color32[] colors) { for (int i = 0; i < colors.Length; i++) SetPixel(i % width, i / width, colors[i]); }
+    }
+
+    public partial class Object
+    {
+        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) { return FindObjectsOfType(type); }
+    }
+}

@@ -1,5 +1,7 @@
 // Stand-in for the minimap mod and its MiniMapLibrary (not the real mod): icon sprites are loaded
-// from the game's resource paths once and cached by path.
+// from the game's resource paths once and cached by path; tracked objects carry a kind, a backing
+// component and an active check, with per-kind settings and colours.
+using System;
 using System.Collections.Generic;
 using BepInEx;
 using RoR2;
@@ -10,14 +12,85 @@ namespace MiniMapMod
     [BepInPlugin("MiniMap", "MiniMap", "1.0.0")]
     public partial class MiniMapPlugin : BaseUnityPlugin
     {
-        public MiniMapLibrary.SpriteManager SpriteManager = new MiniMapLibrary.SpriteManager();
+        public MiniMapLibrary.ISpriteManager SpriteManager = new MiniMapLibrary.SpriteManager();
+        private readonly List<MiniMapLibrary.ITrackedObject> TrackedObjects = new List<MiniMapLibrary.ITrackedObject>();
+        private MiniMapLibrary.Range3D TrackedDimensions = new MiniMapLibrary.Range3D();
+        private bool Enable = true;
+        private bool ScannedStaticObjects;
+
+        /// <summary>The minimap's scan of a new stage: static objects once, then the dynamic ones.</summary>
+        public void ScanScene()
+        {
+            ClearDynamicTrackedObjects();
+            if (!ScannedStaticObjects) { ScanStaticTypes(); ScannedStaticObjects = true; }
+        }
+
+        private void ScanStaticTypes() { }
+
+        private void ClearDynamicTrackedObjects()
+        {
+            foreach (MiniMapLibrary.ITrackedObject item in TrackedObjects) if (item.DynamicObject) item.Destroy();
+            TrackedObjects.RemoveAll(item => item.DynamicObject);
+        }
+
+        public void Reset()
+        {
+            foreach (MiniMapLibrary.ITrackedObject item in TrackedObjects) item.Destroy();
+            TrackedObjects.Clear();
+            TrackedDimensions = new MiniMapLibrary.Range3D();
+            ScannedStaticObjects = false;
+        }
+
+        /// <summary>Each frame: every tracked object checks whether it is still active.</summary>
+        private void UpdateIconPositions() { foreach (MiniMapLibrary.ITrackedObject item in TrackedObjects) item.CheckActive(); }
+        void Update() { if (Enable) UpdateIconPositions(); }
     }
 }
 
 namespace MiniMapLibrary
 {
-    public partial class SpriteManager
+    public enum InteractableKind { Chest, Utility, Teleporter, Shrine, Special, Printer, LunarPod, Drone, Barrel, Equipment, EnemyMonster, EnemyLunar, EnemyVoid, Minion, Player, Portal, Totem, Neutral, Item, DroneRepair, PressurePlate, ChestPickup, BrokenChest, BrokenBarrel, PingableInteraction, All }
+
+    public partial class InteractableConfig
     {
+        public BepInEx.Configuration.ConfigEntry<bool> Enabled;
+        public BepInEx.Configuration.ConfigEntry<string> IconPath;
+    }
+
+    public partial class InteractableSetting { public InteractableConfig Config; public Color ActiveColor = Color.yellow, InactiveColor = Color.grey; }
+
+    public static partial class Settings
+    {
+        private static readonly Dictionary<InteractableKind, InteractableSetting> settings = new Dictionary<InteractableKind, InteractableSetting>();
+        /// <summary>Stand-in only: what the minimap's config binding does for one kind.</summary>
+        public static void Register(InteractableKind kind, InteractableSetting setting) { settings[kind] = setting; }
+        public static InteractableSetting GetSetting(InteractableKind kind) { return settings.TryGetValue(kind, out InteractableSetting s) ? s : new InteractableSetting(); }
+        public static Color GetColor(InteractableKind kind, bool active) { InteractableSetting s = GetSetting(kind); return active ? s.ActiveColor : s.InactiveColor; }
+    }
+
+    public partial class Range3D
+    {
+        public Vector3 min, max;
+        public void CheckValue(Vector3 position) { min = Vector3.Min(min, position); max = Vector3.Max(max, position); }
+    }
+
+    public interface ISpriteManager { Sprite GetSprite(InteractableKind kind); }
+
+    public interface ITrackedObject
+    {
+        GameObject gameObject { get; set; }
+        RectTransform MinimapTransform { get; set; }
+        InteractableKind InteractableType { get; set; }
+        bool DynamicObject { get; set; }
+        bool Active { get; }
+        void Destroy();
+        void CheckActive();
+    }
+
+    public partial class SpriteManager : ISpriteManager
+    {
+        public Sprite GetSprite(InteractableKind kind) { return GetOrCache(Settings.GetSetting(kind).Config?.IconPath.Value ?? "Textures/MiscIcons/texMysteryIcon"); }
+
         private readonly Dictionary<string, Sprite> SpriteCache = new Dictionary<string, Sprite>();
 
         public Sprite GetOrCache(string path)
@@ -27,5 +100,22 @@ namespace MiniMapLibrary
             SpriteCache[path] = sprite;
             return sprite;
         }
+    }
+}
+
+namespace MiniMapLibrary.Scanner
+{
+    public partial class TrackedObject<T> : ITrackedObject where T : MonoBehaviour
+    {
+        public TrackedObject(InteractableKind kind, GameObject gameObject, RectTransform minimapTransform) { InteractableType = kind; this.gameObject = gameObject; MinimapTransform = minimapTransform; }
+        public GameObject gameObject { get; set; }
+        public RectTransform MinimapTransform { get; set; }
+        public InteractableKind InteractableType { get; set; }
+        public bool DynamicObject { get; set; }
+        public T BackingObject { get; set; }
+        public Func<T, bool> ActiveChecker { get; set; }
+        public bool Active { get; private set; } = true;
+        public void CheckActive() { Active = ActiveChecker == null || ActiveChecker(BackingObject); }
+        public void Destroy() { if (MinimapTransform) UnityEngine.Object.Destroy(MinimapTransform.gameObject); }
     }
 }
