@@ -12,6 +12,7 @@ using BepInEx;
 using HarmonyLib;
 using RoR2;
 using RoR2.UI;
+using LogBook = RoR2.UI.LogBook;
 using System;
 using System.Collections;
 using System.Collections.Generic;
