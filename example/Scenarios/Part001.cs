@@ -14,13 +14,6 @@ namespace Example.Scenarios
 {
     public static class Part001
     {
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
-        static object Call(object target, string type, string method, params object[] args)
-        {
-            MethodInfo m = T(type).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
-            try { return m.Invoke(target, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
 
         /// <summary>Thiccify widens a body's model; returns "widened", "unchanged", "no mesh" or the exception's name.</summary>
         public static string MakeThicc(bool huntress, bool hasMesh, bool hasScarf, bool removeScarf)
@@ -42,7 +35,7 @@ namespace Example.Scenarios
             option.SetValue(mod, removeScarf);
             try
             {
-                Call(mod, "Thiccify.ThiccMod", "MakeThicc", body);
+                Mods.Call(mod, "Thiccify.ThiccMod", "MakeThicc", body);
                 return mesh == null ? "no mesh" : mesh.bounds.size.x > 2.1f ? "widened" : "unchanged";
             }
             catch (Exception e) { return e.GetType().Name; }
@@ -54,9 +47,9 @@ namespace Example.Scenarios
         public static (int helpers, bool modelDestroyed) DestroyDisplayModel(bool withHelper)
         {
             GameObject display = new GameObject("PickupDisplay"), custom = new GameObject("CustomTierModel");
-            Type helperType = T("MSU.ItemTierPickupDisplayHelper");
+            Type helperType = Mods.Type("MSU.ItemTierPickupDisplayHelper");
             if (withHelper) helperType.GetField("customModel").SetValue(display.AddComponent(helperType), custom);
-            Call(null, "MSU.ItemTierModule", "DestroyCustomModel", display);
+            Mods.Call(null, "MSU.ItemTierModule", "DestroyCustomModel", display);
             EngineLoop.Step();
             var result = (display.GetComponents(helperType).Length, !custom);
             UnityEngine.Object.DestroyImmediate(display); UnityEngine.Object.DestroyImmediate(custom);
@@ -69,7 +62,7 @@ namespace Example.Scenarios
             GameObject masterObject = new GameObject("PlayerMaster");
             CharacterMaster master = masterObject.AddComponent<CharacterMaster>();
             LocalUser user = localPinger ? LocalUserManager.AddLocalUser(master) : null;
-            Call(null, "LookingGlass.ItemStatsNameSpace.ItemStats", "ItemPinged", master, new UniquePickup());
+            Mods.Call(null, "LookingGlass.ItemStatsNameSpace.ItemStats", "ItemPinged", master, new UniquePickup());
             if (user != null) LocalUserManager.RemoveLocalUser(user);
             CharacterMasterNotificationQueue queue = master.GetComponent<CharacterMasterNotificationQueue>();
             int count = queue == null ? 0 : queue.pickupNotifications.Count;
@@ -82,13 +75,13 @@ namespace Example.Scenarios
         {
             ItemDef item = ScriptableObject.CreateInstance<ItemDef>();
             item.itemIndex = registered ? (ItemIndex)40 : ItemIndex.None;
-            T("SS2.Items.BirthrightChimeraHelper").GetField("itemDef").SetValue(null, item);
+            Mods.Type("SS2.Items.BirthrightChimeraHelper").GetField("itemDef").SetValue(null, item);
             GameObject holder = new GameObject("Inventory");
             Inventory inventory = withInventory ? holder.AddComponent<Inventory>() : null;
             inventory?.GiveItem(item.itemIndex, 3);
-            Call(null, "SS2.Items.BirthrightChimeraHelper", "HealthBarOnUpdateBarInfos", inventory);
+            Mods.Call(null, "SS2.Items.BirthrightChimeraHelper", "HealthBarOnUpdateBarInfos", inventory);
             UnityEngine.Object.DestroyImmediate(holder);
-            return (int)T("SS2.Items.BirthrightChimeraHelper").GetField("barSegments").GetValue(null);
+            return (int)Mods.Type("SS2.Items.BirthrightChimeraHelper").GetField("barSegments").GetValue(null);
         }
 
         /// <summary>A lightning orb arrives with Erratic Gadget held; returns the orb's strikes and the gadget's extra strikes.</summary>
@@ -97,8 +90,8 @@ namespace Example.Scenarios
             GameObject enemy = new GameObject("Enemy");
             SimpleLightningStrikeOrb orb = new SimpleLightningStrikeOrb { target = enemy.AddComponent<HurtBox>() };
             if (!targetAlive) UnityEngine.Object.DestroyImmediate(enemy);
-            object gadget = Activator.CreateInstance(T("SS2.Items.ErraticGadget"));
-            Call(gadget, "SS2.Items.ErraticGadget", "SimpleLightningStrikeOrb_OnArrival", new Action<SimpleLightningStrikeOrb>(o => o.OnArrival()), orb);
+            object gadget = Activator.CreateInstance(Mods.Type("SS2.Items.ErraticGadget"));
+            Mods.Call(gadget, "SS2.Items.ErraticGadget", "SimpleLightningStrikeOrb_OnArrival", new Action<SimpleLightningStrikeOrb>(o => o.OnArrival()), orb);
             UnityEngine.Object.DestroyImmediate(enemy);
             return (orb.strikes, ((System.Collections.IList)gadget.GetType().GetField("extraStrikes").GetValue(gadget)).Count);
         }
@@ -107,13 +100,13 @@ namespace Example.Scenarios
         /// Returns the registered difficulty's scaling afterwards, or the exception's name.</summary>
         public static string ResetDifficulties(bool withLostEntry)
         {
-            Type ethereal = T("SS2.EtherealDifficulty");
+            Type ethereal = Mods.Type("SS2.EtherealDifficulty");
             var defs = (System.Collections.Generic.List<DifficultyDef>)ethereal.GetField("difficulties").GetValue(null);
             var scaling = (System.Collections.Generic.List<float>)ethereal.GetField("originalScaling").GetValue(null);
             DifficultyDef def = new DifficultyDef { scalingValue = 3f };
             if (withLostEntry) { defs.Add(null); scaling.Add(2f); }
             defs.Add(def); scaling.Add(1f);
-            try { Call(null, "SS2.EtherealDifficulty", "ResetAll"); return def.scalingValue.ToString(System.Globalization.CultureInfo.InvariantCulture); }
+            try { Mods.Call(null, "SS2.EtherealDifficulty", "ResetAll"); return def.scalingValue.ToString(System.Globalization.CultureInfo.InvariantCulture); }
             catch (Exception e) { return e.GetType().Name; }
             finally { defs.Clear(); scaling.Clear(); }
         }
@@ -121,11 +114,11 @@ namespace Example.Scenarios
         /// <summary>MSU adds its interactables to a director pool; returns how many categories got them.</summary>
         public static int AddInteractables(bool withPool, bool withCategories)
         {
-            var added = (System.Collections.Generic.List<string>)T("MSU.InteractableModule").GetField("addedTo").GetValue(null);
+            var added = (System.Collections.Generic.List<string>)Mods.Type("MSU.InteractableModule").GetField("addedTo").GetValue(null);
             int before = added.Count;
             DccsPool pool = withPool ? ScriptableObject.CreateInstance<DccsPool>() : null;
             if (pool != null) { pool.name = "dpTest"; pool.poolCategories = withCategories ? new[] { new DccsPool.Category { name = "Standard" } } : null; }
-            Call(null, "MSU.InteractableModule", "AddCustomInteractables", pool);
+            Mods.Call(null, "MSU.InteractableModule", "AddCustomInteractables", pool);
             return added.Count - before;
         }
 

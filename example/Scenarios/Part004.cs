@@ -14,20 +14,19 @@ namespace Example.Scenarios
     public static class Part004
     {
         static BaseUnityPlugin Minimap => Chainloader.PluginInfos["MiniMap"].Instance;
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
 
         /// <summary>Turns the minimap's markers for these kinds on (its config does this at start).</summary>
         public static void EnableKinds(params string[] kinds)
         {
             ConfigFile settings = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, "MiniMap.kinds.cfg"), true);
-            Type kindType = T("MiniMapLibrary.InteractableKind"), settingType = T("MiniMapLibrary.InteractableSetting"), configType = T("MiniMapLibrary.InteractableConfig");
+            Type kindType = Mods.Type("MiniMapLibrary.InteractableKind"), settingType = Mods.Type("MiniMapLibrary.InteractableSetting"), configType = Mods.Type("MiniMapLibrary.InteractableConfig");
             foreach (string kind in kinds)
             {
                 object config = Activator.CreateInstance(configType), setting = Activator.CreateInstance(settingType);
                 configType.GetField("Enabled").SetValue(config, settings.Bind(kind, "Enabled", true, ""));
                 configType.GetField("IconPath").SetValue(config, settings.Bind(kind, "IconPath", "Textures/MiscIcons/texMysteryIcon", ""));
                 settingType.GetField("Config").SetValue(setting, config);
-                T("MiniMapLibrary.Settings").GetMethod("Register").Invoke(null, new[] { Enum.Parse(kindType, kind), setting });
+                Mods.Type("MiniMapLibrary.Settings").GetMethod("Register").Invoke(null, new[] { Enum.Parse(kindType, kind), setting });
             }
         }
 

@@ -17,13 +17,7 @@ namespace Example.Scenarios
 {
     public static class Part006
     {
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
-        static object Get(string type, string field) => T(type).GetField(field).GetValue(null);
-        static object Call(string type, string method, params object[] args)
-        {
-            try { return T(type).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
+        static object Get(string type, string field) => Mods.Type(type).GetField(field).GetValue(null);
 
         /// <summary>Which of the prefab clones (Ultron display, void shell effect, beam) R2API registered for the network.</summary>
         public static bool[] NetworkedClones()
@@ -35,11 +29,11 @@ namespace Example.Scenarios
         /// <summary>The game runs the laser hook with its own UpdateLaser as orig; returns the aim the hook set.</summary>
         public static Ray LaserAim(Ray ray)
         {
-            Type hooks = T("LaserCutterImprovements.LaserHooks");
+            Type hooks = Mods.Type("LaserCutterImprovements.LaserHooks");
             Type origType = hooks.GetNestedType("orig_UpdateLaser");
             Delegate orig = Delegate.CreateDelegate(origType, typeof(EngiLaserCutter).GetMethod("UpdateLaser"));
             EngiLaserCutter cutter = new EngiLaserCutter();
-            Call("LaserCutterImprovements.LaserHooks", "EngiLaserCutter_UpdateLaser", orig, cutter, new InputBankTest.AimRayInfo { ray = ray });
+            Mods.Call(null, "LaserCutterImprovements.LaserHooks", "EngiLaserCutter_UpdateLaser", orig, cutter, new InputBankTest.AimRayInfo { ray = ray });
             return cutter.aim;
         }
 
@@ -47,7 +41,7 @@ namespace Example.Scenarios
         public static bool HiddenModelVisible()
         {
             CharacterModel model = new GameObject("mdlOperator").AddComponent<CharacterModel>();
-            Call("OperatorMod.OperatorPlugin", "Hide", model);
+            Mods.Call(null, "OperatorMod.OperatorPlugin", "Hide", model);
             UnityEngine.Object.Destroy(model.gameObject);
             return model.visible;
         }
@@ -55,27 +49,27 @@ namespace Example.Scenarios
         /// <summary>The purchase delay the faster-interactables plugin set, and whether its type still has an Update message.</summary>
         public static (float delay, bool hasUpdate) PurchaseDelay()
         {
-            Type plugin = T("BalancedFasterInteractables.Plugin");
+            Type plugin = Mods.Type("BalancedFasterInteractables.Plugin");
             Component instance = (Component)BepInEx.Bootstrap.Chainloader.PluginInfos["com.stand-in.BalancedFasterInteractables"].Instance;
             MonoBehaviour delay = (MonoBehaviour)plugin.GetField("delay").GetValue(instance);
             return ((float)delay.GetType().GetField("delay").GetValue(delay), delay.GetType().GetMethod("Update") != null);
         }
 
-        public static string TrackFor(SceneDef scene) => (string)Call("MusicMod.MusicPlugin", "TrackFor", scene);
+        public static string TrackFor(SceneDef scene) => (string)Mods.Call(null, "MusicMod.MusicPlugin", "TrackFor", scene);
 
         /// <summary>How many drop calls ItemQualities' hook finds in a body that calls `method` on `owner`.</summary>
         public static int QualityDropSites(string owner, string method)
         {
             ModuleDefinition module = ModuleDefinition.CreateModule("Body", ModuleKind.Dll);
             MethodReference call = new MethodReference(method, module.TypeSystem.Void, new TypeReference("", owner, module, module.TypeSystem.CoreLibrary));
-            return (int)Call("ItemQualities.Equipments.PassiveHealing", "Surprise_DropTempItemServer", new List<Instruction> { Instruction.Create(OpCodes.Ldarg_0), Instruction.Create(OpCodes.Call, call) });
+            return (int)Mods.Call(null, "ItemQualities.Equipments.PassiveHealing", "Surprise_DropTempItemServer", new List<Instruction> { Instruction.Create(OpCodes.Ldarg_0), Instruction.Create(OpCodes.Call, call) });
         }
 
         /// <summary>Runs the patcher's Apply over `plugins` with the shipped rules; returns what it logged.</summary>
         public static List<string> Apply(string plugins)
         {
             int before = BepInEx.Logging.Logger.History.Count;
-            Call("Patcher", "Apply", Path.Combine(Paths.PatcherPluginPath, "Patcher"), plugins);
+            Mods.Call(null, "Patcher", "Apply", Path.Combine(Paths.PatcherPluginPath, "Patcher"), plugins);
             return BepInEx.Logging.Logger.History.Skip(before).Select(e => e.Data.ToString()).ToList();
         }
 

@@ -12,12 +12,6 @@ namespace Example.Scenarios
 {
     public static class Part008
     {
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
-        static object Call(string type, string method, params object[] args)
-        {
-            try { return T(type).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
 
         /// <summary>Registers items 0..3 with their pickups (once) and lets the audit run.</summary>
         public static void LoadCatalogs()
@@ -38,17 +32,17 @@ namespace Example.Scenarios
         public static (List<PickupIndex> chosen, int menus, PickupIndex head) OpenCommandMenu(int[] options, bool[] available, int queued, bool queuePrefab = true)
         {
             LoadCatalogs();
-            while ((PickupIndex)Call("CommandQueue.QueueManager", "Pop", ItemTier.Tier1) != PickupIndex.none) { }
-            Call("CommandQueue.QueueManager", "Enqueue", ItemTier.Tier1, new PickupIndex(queued));
-            T("LookingGlass.CommandItemCount.CommandItemCountClass").GetField("displayOrder").SetValue(null, Enumerable.Range(0, options.Length).Reverse().ToArray());
+            while ((PickupIndex)Mods.Call(null, "CommandQueue.QueueManager", "Pop", ItemTier.Tier1) != PickupIndex.none) { }
+            Mods.Call(null, "CommandQueue.QueueManager", "Enqueue", ItemTier.Tier1, new PickupIndex(queued));
+            Mods.Type("LookingGlass.CommandItemCount.CommandItemCountClass").GetField("displayOrder").SetValue(null, Enumerable.Range(0, options.Length).Reverse().ToArray());
             GameObject menu = new GameObject("CommandCube");
             PickupPickerController picker = menu.AddComponent<PickupPickerController>();
-            picker.panelPrefab = queuePrefab ? (GameObject)T("CommandQueue.CommandQueue").GetField("commandUIPrefab").GetValue(null) : new GameObject("OtherPanel");
+            picker.panelPrefab = queuePrefab ? (GameObject)Mods.Type("CommandQueue.CommandQueue").GetField("commandUIPrefab").GetValue(null) : new GameObject("OtherPanel");
             picker.options = options.Select((p, i) => new PickupPickerController.Option { pickup = new UniquePickup(new PickupIndex(p)), available = available[i] }).ToArray();
-            Call("CommandQueue.CommandQueue", "HandleCommandDisplayBegin", new Action<PickupPickerController>(p => p.OnDisplayBegin()), picker);
+            Mods.Call(null, "CommandQueue.CommandQueue", "HandleCommandDisplayBegin", new Action<PickupPickerController>(p => p.OnDisplayBegin()), picker);
             GameHost.Step(2);
             UnityEngine.Object.Destroy(menu);
-            return (picker.chosen, picker.menusOpened, (PickupIndex)Call("CommandQueue.QueueManager", "Peek", ItemTier.Tier1));
+            return (picker.chosen, picker.menusOpened, (PickupIndex)Mods.Call(null, "CommandQueue.QueueManager", "Peek", ItemTier.Tier1));
         }
 
         public static void Run()

@@ -17,17 +17,6 @@ namespace Example.Scenarios
 {
     public static class Part009
     {
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
-        static object Call(object target, Type type, string method, params object[] args)
-        {
-            try { return type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-        static string Try(Func<object> run)
-        {
-            try { return Convert.ToString(run()); }
-            catch (Exception e) { return e.GetType().Name; }
-        }
 
         public static string CrabUpdate(bool withMaster)
         {
@@ -35,25 +24,25 @@ namespace Example.Scenarios
             if (withMaster) { body.master = new GameObject("Master").AddComponent<CharacterMaster>(); body.master.gameObject.AddComponent<Inventory>(); }
             VoidMegaCrabItemBehavior crab = body.gameObject.AddComponent<VoidMegaCrabItemBehavior>();
             crab.body = body;
-            return Try(() => { Call(crab, crab.GetType(), "FixedUpdate"); return crab.allySummons; });
+            return Mods.Try(() => { Mods.Call(crab, crab.GetType(), "FixedUpdate"); return crab.allySummons; });
         }
 
         public static string BatteryCharged(bool discordRunning)
         {
-            Type plugin = T("DiscordRichPresence.DiscordRichPresencePlugin");
-            object client = discordRunning ? Activator.CreateInstance(T("Discord.Discord")) : null;
+            Type plugin = Mods.Type("DiscordRichPresence.DiscordRichPresencePlugin");
+            object client = discordRunning ? Activator.CreateInstance(Mods.Type("Discord.Discord")) : null;
             plugin.GetProperty("Client").SetValue(null, client);
             MoonBatteryMissionController battery = new GameObject("MoonBattery").AddComponent<MoonBatteryMissionController>();
             Action<MoonBatteryMissionController> orig = b => b.OnBatteryCharged();
-            return Try(() => { Call(null, T("DiscordRichPresence.Hooks.RoR2Hooks"), "MoonBatteryMissionController_OnBatteryCharged", orig, battery); return battery.batteriesCharged + " " + client?.GetType().GetField("activity").GetValue(client); });
+            return Mods.Try(() => { Mods.Call(null, Mods.Type("DiscordRichPresence.Hooks.RoR2Hooks"), "MoonBatteryMissionController_OnBatteryCharged", orig, battery); return battery.batteriesCharged + " " + client?.GetType().GetField("activity").GetValue(client); });
         }
 
         public static string DisposeDiscord(bool discordRunning)
         {
             object plugin = Chainloader.PluginInfos["com.cuno.discord"].Instance;
-            object client = discordRunning ? Activator.CreateInstance(T("Discord.Discord")) : null;
+            object client = discordRunning ? Activator.CreateInstance(Mods.Type("Discord.Discord")) : null;
             plugin.GetType().GetProperty("Client").SetValue(null, client);
-            return Try(() => { Call(plugin, plugin.GetType(), "Dispose"); return client?.GetType().GetField("disposed").GetValue(client) ?? "no client"; });
+            return Mods.Try(() => { Mods.Call(plugin, plugin.GetType(), "Dispose"); return client?.GetType().GetField("disposed").GetValue(client) ?? "no client"; });
         }
 
         public static int KeyItemActivations()
@@ -71,7 +60,7 @@ namespace Example.Scenarios
         {
             var book = new GameObject("CursedBook").AddComponent<RoR2.Items.CursedBookBodyBehavior>();
             if (withAttachment) book.attachmentStateMachine = book.gameObject.AddComponent<EntityStateMachine>();
-            return Try(() => { Call(book, book.GetType(), "OnInventoryChanged"); return withAttachment ? book.attachmentStateMachine.nextStateIsMain : (object)"no attachment"; });
+            return Mods.Try(() => { Mods.Call(book, book.GetType(), "OnInventoryChanged"); return withAttachment ? book.attachmentStateMachine.nextStateIsMain : (object)"no attachment"; });
         }
 
         /// <summary>The scene exit cleans up after the run ended; returns whether a load still counts as triggered.</summary>
@@ -79,13 +68,13 @@ namespace Example.Scenarios
         {
             if (RoR2.Run.instance) UnityEngine.Object.DestroyImmediate(RoR2.Run.instance.gameObject);
             SceneExitController exit = new GameObject("SceneExit").AddComponent<SceneExitController>();
-            return Try(() => { Call(exit, exit.GetType(), "CleanupLoadModifiers"); return exit.loadTriggered; });
+            return Mods.Try(() => { Mods.Call(exit, exit.GetType(), "CleanupLoadModifiers"); return exit.loadTriggered; });
         }
 
         public static string Sound(bool emitterFree)
         {
             if (emitterFree) PointSoundManager.pool.Push(new GameObject("Emitter").AddComponent<AudioSource>());
-            return Try(() => PointSoundManager.EmitSoundLocal(5u, Vector3.zero) + " " + PointSoundManager.EmitSoundLocal("Play_moon", Vector3.zero));
+            return Mods.Try(() => PointSoundManager.EmitSoundLocal(5u, Vector3.zero) + " " + PointSoundManager.EmitSoundLocal("Play_moon", Vector3.zero));
         }
 
         /// <summary>Starstorm's hook runs on a teleporter; returns whether its model extension was added.</summary>
@@ -103,8 +92,8 @@ namespace Example.Scenarios
                 foreach (string path in particlePaths) Child(built, path).gameObject.AddComponent<ParticleSystem>();
                 foreach (string path in lightPaths) Child(built, path).gameObject.AddComponent<Light>();
             }
-            Call(null, T("SS2.TeleporterUpgradeController"), "TeleporterInteractionAwakeAddFieldAcceleratorTeleporter", new Action<TeleporterInteraction>(t => { }), interaction);
-            return teleporter.GetComponent(T("SS2.TeleporterUpgradeController"));
+            Mods.Call(null, Mods.Type("SS2.TeleporterUpgradeController"), "TeleporterInteractionAwakeAddFieldAcceleratorTeleporter", new Action<TeleporterInteraction>(t => { }), interaction);
+            return teleporter.GetComponent(Mods.Type("SS2.TeleporterUpgradeController"));
         }
 
         static readonly string[] particlePaths = { "PassiveParticle, Sphere", "PassiveParticle, Center", "ChargedEffect/LightningAlongProngs", "IdleToChargingEffect/BetweenProngs/Core", "IdleToChargingEffect/3DDebris", "ChargingEffect/Ring", "ChargingEffect/BetweenProngs/Loop/Core", "ChargingEffect/BetweenProngs/Loop/Beam" };
@@ -128,16 +117,16 @@ namespace Example.Scenarios
             skin.projectileGhostReplacements.Add(new SkinDef.ProjectileGhostReplacement { ghostReference = new AssetOrDirectReference<GameObject> { address = "Ghost.prefab", directRef = new GameObject("Ghost") } });
             skin.projectileGhostReplacements.Add(new SkinDef.ProjectileGhostReplacement());
             IEnumerator apply = skin.ApplyAsync(new GameObject("mdlSkin"));
-            return Try(() => { while (apply.MoveNext()) { } return skin.ghostsApplied + " " + string.Join(",", skin.loadingAddresses); });
+            return Mods.Try(() => { while (apply.MoveNext()) { } return skin.ghostsApplied + " " + string.Join(",", skin.loadingAddresses); });
         }
 
         public static string DraconicApply(string skinName)
         {
-            object manager = Activator.CreateInstance(T("RuneFoxMods.DynamicSkins.DynamicSkinManager"));
+            object manager = Activator.CreateInstance(Mods.Type("RuneFoxMods.DynamicSkins.DynamicSkinManager"));
             SkinDef skin = ScriptableObject.CreateInstance<SkinDef>();
             skin.name = skinName;
             ((System.Collections.Generic.Dictionary<string, SkinDef>)manager.GetType().GetField("accessorySkins").GetValue(manager))["DraconicSkin"] = skin;
-            return Try(() => { Call(manager, manager.GetType(), "SkinDefApply", skin); return ((IList)manager.GetType().GetField("applied").GetValue(manager)).Count; });
+            return Mods.Try(() => { Mods.Call(manager, manager.GetType(), "SkinDefApply", skin); return ((IList)manager.GetType().GetField("applied").GetValue(manager)).Count; });
         }
 
         public static void Run()

@@ -16,24 +16,13 @@ namespace Example.Scenarios
 {
     public static class Part013
     {
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
-        static object Call(object target, Type type, string method, params object[] args)
-        {
-            try { return type.GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(target, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-        static string Try(Func<object> run)
-        {
-            try { return Convert.ToString(run()); }
-            catch (Exception e) { return e.GetType().Name; }
-        }
 
         public static Sprite MinimapIcon(string path)
         {
             Addressables.Register("RoR2/Base/Common/MiscIcons/texShrineIconOutlined.png", new Texture2D(4, 4) { name = "texShrineIconOutlined" });
             object minimap = Chainloader.PluginInfos["MiniMap"].Instance;
             object sprites = minimap.GetType().GetField("SpriteManager").GetValue(minimap);
-            return (Sprite)Call(sprites, sprites.GetType(), "GetOrCache", path);
+            return (Sprite)Mods.Call(sprites, sprites.GetType(), "GetOrCache", path);
         }
 
         public static string Boomerang(bool withGhost)
@@ -43,7 +32,7 @@ namespace Example.Scenarios
             if (withGhost) controller.ghost = new GameObject("BoomerangGhost").AddComponent<ProjectileGhostController>();
             BoomerangProjectile boomerang = projectile.AddComponent<BoomerangProjectile>();
             boomerang.charge = 2f;
-            return Try(() => { Call(boomerang, boomerang.GetType(), "Start"); return withGhost ? controller.ghost.transform.localScale.ToString() : "no ghost"; });
+            return Mods.Try(() => { Mods.Call(boomerang, boomerang.GetType(), "Start"); return withGhost ? controller.ghost.transform.localScale.ToString() : "no ghost"; });
         }
 
         public static Material FrozenOverlay()
@@ -60,15 +49,15 @@ namespace Example.Scenarios
             prefab.AddComponent<NetworkedBodyAttachment>();
             Addressables.Register("RoR2/DLC1/Elites/EliteEarth/AffixEarthBodyAttachment.prefab", prefab);
             AffixEarthBehavior earth = new GameObject("EarthElite").AddComponent<AffixEarthBehavior>();
-            Call(earth, earth.GetType(), "Start");
+            Mods.Call(earth, earth.GetType(), "Start");
             return earth.attachment;
         }
 
         public static GameObject LobbyButtonPrefab()
         {
             Addressables.Register("RoR2/Base/UI/Loadout/LoadoutButton.prefab", new GameObject("LoadoutButton"));
-            Component grid = new GameObject("LoadoutGrid").AddComponent(T("ScrollableLobbyUI.LoadoutSkillGridController"));
-            Call(grid, grid.GetType(), "MakeButtonPrefab");
+            Component grid = new GameObject("LoadoutGrid").AddComponent(Mods.Type("ScrollableLobbyUI.LoadoutSkillGridController"));
+            Mods.Call(grid, grid.GetType(), "MakeButtonPrefab");
             return (GameObject)grid.GetType().GetField("buttonPrefab").GetValue(grid);
         }
 
@@ -83,7 +72,7 @@ namespace Example.Scenarios
         public static string AddInteractable(bool withSelection)
         {
             DirectorCardCategorySelection selection = withSelection ? ScriptableObject.CreateInstance<DirectorCardCategorySelection>() : null;
-            return Try(() => Call(null, T("MSU.InteractableModule"), "AddCustomInteractable", "Chests", selection));
+            return Mods.Try(() => Mods.Call(null, Mods.Type("MSU.InteractableModule"), "AddCustomInteractable", "Chests", selection));
         }
 
         public static string DestroyChips(bool destroyedChip)
@@ -92,24 +81,24 @@ namespace Example.Scenarios
             Transform chip = new GameObject("Chip").transform;
             animator.chips = new[] { chip };
             if (destroyedChip) UnityEngine.Object.DestroyImmediate(chip.gameObject);
-            return Try(() => { Call(animator, animator.GetType(), "OnDestroy"); return "done"; });
+            return Mods.Try(() => { Mods.Call(animator, animator.GetType(), "OnDestroy"); return "done"; });
         }
 
         public static PickupIndex[] TradeOffers(params int[] pool)
         {
-            object trade = Activator.CreateInstance(T("SS2.TradeDef"));
+            object trade = Activator.CreateInstance(Mods.Type("SS2.TradeDef"));
             trade.GetType().GetField("pool").SetValue(trade, pool.Select(p => new PickupIndex(p)).ToArray());
-            return (PickupIndex[])Call(trade, trade.GetType(), "GenerateUniquePickups", pool.Length, new Xoroshiro128Plus(1));
+            return (PickupIndex[])Mods.Call(trade, trade.GetType(), "GenerateUniquePickups", pool.Length, new Xoroshiro128Plus(1));
         }
 
         public static string StormText(bool storming)
         {
-            Type storm = T("SS2.Components.StormController");
+            Type storm = Mods.Type("SS2.Components.StormController");
             object controller = storming ? new GameObject("Storm").AddComponent(storm) : null;
             if (storming) storm.GetField("stormLevel").SetValue(controller, 2);
             storm.GetField("instance").SetValue(null, controller);
             object tracker = Activator.CreateInstance(storm.GetNestedType("StormObjectiveTracker"));
-            return Try(() => "\"" + Call(tracker, tracker.GetType(), "GenerateString") + "\"");
+            return Mods.Try(() => "\"" + Mods.Call(tracker, tracker.GetType(), "GenerateString") + "\"");
         }
 
         public static void Run()

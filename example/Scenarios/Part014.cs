@@ -11,7 +11,6 @@ namespace Example.Scenarios
 {
     public static class Part014
     {
-        static Type T(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).First(t => t != null);
 
         public static PurchaseInteraction Spawn(string name, string token, bool repairable = false)
         {
@@ -37,16 +36,16 @@ namespace Example.Scenarios
         /// <summary>The category the QoL chests mod's marker holds, or null.</summary>
         public static string MarkedCategory(PurchaseInteraction purchase)
         {
-            Component marker = purchase.GetComponent(T("Faust.QoLChests.Components.InteractableHighlightCategoryMarker"));
+            Component marker = purchase.GetComponent(Mods.Type("Faust.QoLChests.Components.InteractableHighlightCategoryMarker"));
             return marker ? marker.GetType().GetField("Category").GetValue(marker).ToString() : null;
         }
 
         /// <summary>A player uses the interactable; returns whether the mod marked it used and whether it stays solid.</summary>
         public static (bool used, bool solid) Use(PurchaseInteraction purchase)
         {
-            MethodInfo hook = T("Faust.QoLChests.Hooks.ShopHooks").GetMethod("PurchaseInteractionOnInteractionBegin");
+            MethodInfo hook = Mods.Type("Faust.QoLChests.Hooks.ShopHooks").GetMethod("PurchaseInteractionOnInteractionBegin");
             hook.Invoke(null, new object[] { new Action<PurchaseInteraction>(p => p.available = false), purchase });
-            return (purchase.GetComponent(T("Faust.QoLChests.Components.InteractableUsed")), purchase.GetComponent<Collider>().enabled);
+            return (purchase.GetComponent(Mods.Type("Faust.QoLChests.Components.InteractableUsed")), purchase.GetComponent<Collider>().enabled);
         }
 
         public static void Run()
