@@ -65,7 +65,7 @@ namespace Example.Scenarios
             Mods.Call(null, "LookingGlass.ItemStatsNameSpace.ItemStats", "ItemPinged", master, new UniquePickup());
             if (user != null) LocalUserManager.RemoveLocalUser(user);
             CharacterMasterNotificationQueue queue = master.GetComponent<CharacterMasterNotificationQueue>();
-            int count = queue == null ? 0 : queue.pickupNotifications.Count;
+            int count = queue == null ? 0 : queue.notifications.Count;
             UnityEngine.Object.DestroyImmediate(masterObject);
             return count;
         }

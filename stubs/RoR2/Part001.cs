@@ -52,12 +52,12 @@ namespace RoR2
     /// <summary>The notifications waiting to be shown to one master's player.</summary>
     public partial class CharacterMasterNotificationQueue : MonoBehaviour
     {
-        public readonly List<UniquePickup> pickupNotifications = new List<UniquePickup>();
+        public readonly List<UniquePickup> notifications = new List<UniquePickup>();
         public static void PushPickupNotification(CharacterMaster master, UniquePickup pickup)
         {
             CharacterMasterNotificationQueue queue = master.GetComponent<CharacterMasterNotificationQueue>();
             if (!queue) queue = master.gameObject.AddComponent<CharacterMasterNotificationQueue>();
-            queue.pickupNotifications.Add(pickup);
+            queue.notifications.Add(pickup);
         }
     }
 

@@ -61,7 +61,11 @@ namespace RoR2
         {
             public readonly List<ProjectileGhostReplacement> projectileGhostReplacements = new List<ProjectileGhostReplacement>();
             public readonly List<string> loadingAddresses = new List<string>();
-            public int ghostsApplied;
+            public int ghostsApplied { get; private set; }
+            public partial struct GameObjectActivationTemplate { public string path; public bool shouldActivate; }
+            public readonly List<GameObjectActivationTemplate> gameObjectActivationTemplates = new List<GameObjectActivationTemplate>();
+            /// <summary>Stand-in only: the model's objects that the skin left active.</summary>
+            public readonly List<GameObject> activeObjects = new List<GameObject>();
 
             /// <summary>Starts loading each ghost not yet loaded, then waits a frame for each ghost not yet there.</summary>
             public IEnumerator ApplyAsync(GameObject modelObject)
@@ -75,6 +79,18 @@ namespace RoR2
                 {
                     if (!replacement.ghostReference.directRef) yield return null;
                     ghostsApplied++;
+                }
+                List<GameObjectActivationTemplate> templates = gameObjectActivationTemplates;
+                Transform root = modelObject.transform;
+                int count = templates.Count;
+                for (int i = 0; i < count; i++)
+                {
+                    Transform transform = root.Find(templates[i].path);
+                    bool shouldActivate = templates[i].shouldActivate;
+                    if (transform.gameObject.activeSelf != shouldActivate) transform.gameObject.SetActive(shouldActivate);
+                    yield return null;
+                    if (transform.gameObject.activeSelf) activeObjects.Add(transform.gameObject);
+                    else activeObjects.Remove(transform.gameObject);
                 }
             }
         }

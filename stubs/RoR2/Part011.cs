@@ -11,7 +11,7 @@ namespace RoR2
     {
         public static Run instance { get; private set; }
         void Awake() { instance = this; }
-        void OnDestroy() { if (instance == this) instance = null; }
+        void OnDestroy() { if (instance == this) instance = null; onRunDestroyGlobal?.Invoke(this); }
     }
 }
 

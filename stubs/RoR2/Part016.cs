@@ -50,7 +50,7 @@ namespace RoR2
     public partial class EntityStateMachine : MonoBehaviour
     {
         public EntityStates.EntityState state;
-        public void SetState(EntityStates.EntityState newState) { newState.outer = this; state = newState; }
+        public void SetState(EntityStates.EntityState newState) { newState.outer = this; state = newState; newState.OnEnter(); }
     }
 }
 

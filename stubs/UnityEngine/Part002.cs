@@ -59,7 +59,7 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         internal override Mesh DrawnMesh => sharedMesh;
-        public void BakeMesh(Mesh mesh) { mesh.vertices = (Vector3[])sharedMesh.vertices.Clone(); }
+        public void BakeMesh(Mesh mesh) { mesh.vertices = (Vector3[])sharedMesh.vertices.Clone(); mesh.triangles = sharedMesh.triangles; }
     }
     public partial class MeshFilter : Component { public Mesh sharedMesh { get; set; } }
     public partial class MeshRenderer : Renderer
