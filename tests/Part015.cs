@@ -32,6 +32,9 @@ namespace Pack.Tests
             Assert.Equal("1", Part015.CharacterLands(false));
             Assert.True(Part015.Logged("Animation parameter update deferred: missing Animator on LandingBody") >= 1);
             Assert.Equal("1 LightImpact grounded=True", Part015.CharacterLands(true));
+            Assert.Equal("1", Part015.CharacterLands(false, true));
+            Assert.Equal("1", Part015.CharacterLands(false, true));
+            Assert.Equal(1, Part015.Logged("Animation parameter update deferred: missing Animator on LandingBody; state=EntityStates.SolusMine.SolusMineMain"));
             int warned = Part015.Logged("Animation request skipped for absent layer 'Impact'");
             Assert.Equal(" updated=0", Part015.PlayOnLayer("Impact"));
             Assert.Equal(warned + 1, Part015.Logged("Animation request skipped for absent layer 'Impact'"));

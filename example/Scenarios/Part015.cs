@@ -68,12 +68,13 @@ namespace Example.Scenarios
         }
 
         /// <summary>A character lands in its main state for a frame; returns its landings and what its animator played and was told.</summary>
-        public static string CharacterLands(bool withAnimator)
+        public static string CharacterLands(bool withAnimator, bool solusMine = false)
         {
             GameObject body = new GameObject("LandingBody");
             Animator animator = withAnimator ? Child("mdlLanding", body).AddComponent<Animator>() : null;
             animator?.layers.AddRange(new[] { "Body", "Impact" });
-            BaseCharacterMain main = new BaseCharacterMain { isGrounded = true };
+            BaseCharacterMain main = solusMine ? new EntityStates.SolusMine.SolusMineMain() : new BaseCharacterMain();
+            main.isGrounded = true;
             body.AddComponent<EntityStateMachine>().SetState(main);
             EngineLoop.Step();
             UnityEngine.Object.Destroy(body);
