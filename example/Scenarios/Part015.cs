@@ -58,11 +58,11 @@ namespace Example.Scenarios
         /// <summary>The log book asks a monster entry's status, and a survivor entry's for a viewer.</summary>
         public static string LogBookStatus(bool withBody, bool withViewer)
         {
-            SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-            survivor.bodyPrefab = new GameObject("LogBookToolbotBody");
-            SurvivorCatalog.Register(survivor);
+            GameObject bodyPrefab = new GameObject("LogBookToolbotBody");
+            SurvivorDef survivor = SurvivorCatalog.FindSurvivorDefFromBody(bodyPrefab);
+            if (!survivor) { survivor = ScriptableObject.CreateInstance<SurvivorDef>(); survivor.bodyPrefab = bodyPrefab; SurvivorCatalog.Register(survivor); }
             UserProfile viewer = withViewer ? new UserProfile() : null;
-            viewer?.unlockedSurvivors.Add(SurvivorCatalog.FindSurvivorDefFromBody(survivor.bodyPrefab));
+            viewer?.unlockedSurvivors.Add(survivor);
             Entry entry = new Entry { extraData = withBody ? new GameObject("LogBookToolbotBody(Clone)").AddComponent<CharacterBody>() : null };
             return Mods.Try(() => LogBookController.GetMonsterStatus(entry)) + " " + Mods.Try(() => LogBookController.GetSurvivorStatus(entry, viewer));
         }

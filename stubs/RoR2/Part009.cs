@@ -61,6 +61,8 @@ namespace RoR2
         {
             public readonly List<ProjectileGhostReplacement> projectileGhostReplacements = new List<ProjectileGhostReplacement>();
             public readonly List<string> loadingAddresses = new List<string>();
+            // The members before ApplyAsync (the property counts thrice) and the three locals ahead of its
+            // last loop give the names 015 looks up: <ApplyAsync>d__9, <i>5__6 and <transform>5__7.
             public int ghostsApplied { get; private set; }
             public partial struct GameObjectActivationTemplate { public string path; public bool shouldActivate; }
             public readonly List<GameObjectActivationTemplate> gameObjectActivationTemplates = new List<GameObjectActivationTemplate>();

@@ -27,21 +27,21 @@ namespace RoR2
     {
         public static partial class Items
         {
-            public static ItemDef BleedOnHitAndExplode = Catalog.Item(1), Missile = Catalog.Item(2), StickyBomb = Catalog.Item(3),
-                ChainLightning = Catalog.Item(4), LightningStrikeOnHit = Catalog.Item(5), IgniteOnKill = Catalog.Item(6);
+            public static ItemDef BleedOnHitAndExplode = Catalog.Item(), Missile = Catalog.Item(), StickyBomb = Catalog.Item(),
+                ChainLightning = Catalog.Item(), LightningStrikeOnHit = Catalog.Item(), IgniteOnKill = Catalog.Item();
         }
     }
 
     public static partial class DLC1Content
     {
-        public static partial class Items { public static ItemDef BleedOnHitVoid = Catalog.Item(7), MissileVoid = Catalog.Item(8), ChainLightningVoid = Catalog.Item(9); }
+        public static partial class Items { public static ItemDef BleedOnHitVoid = Catalog.Item(), MissileVoid = Catalog.Item(), ChainLightningVoid = Catalog.Item(); }
         public static partial class Buffs { public static BuffDef EliteVoid = ScriptableObject.CreateInstance<BuffDef>(); }
     }
 
     internal static class Catalog
     {
-        /// <summary>Stand-in only: what the content load gives each item def, its catalog index.</summary>
-        internal static ItemDef Item(int index) { ItemDef def = ScriptableObject.CreateInstance<ItemDef>(); def.itemIndex = (ItemIndex)index; return def; }
+        /// <summary>Stand-in only: what the content load does for each item def, which then joins the item catalog.</summary>
+        internal static ItemDef Item() { ItemDef def = ScriptableObject.CreateInstance<ItemDef>(); ItemCatalog.Register(def); return def; }
     }
 
     public partial class CharacterMasterNotificationQueue

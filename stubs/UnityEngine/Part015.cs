@@ -28,13 +28,14 @@ namespace UnityEngine
         public void Clear() { colors.Clear(); }
         public void SetColor(string name, Color value) { colors[name] = value; }
         public Color GetColor(string name) { return colors.TryGetValue(name, out Color value) ? value : default(Color); }
+        internal void CopyFrom(MaterialPropertyBlock source) { colors.Clear(); foreach (var p in source.colors) colors[p.Key] = p.Value; }
     }
 
     public partial class Renderer
     {
         private readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.Clear(); foreach (var p in properties.colors) dest.colors[p.Key] = p.Value; }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { this.properties.Clear(); foreach (var p in properties.colors) this.properties.colors[p.Key] = p.Value; }
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest.CopyFrom(properties); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { this.properties.CopyFrom(properties); }
     }
 
     public partial class Mesh
