@@ -16,6 +16,7 @@ namespace Pack.Tests
             Image slot = Part003.MakeSlot();
             Part003.SetPickupIcon(slot, Part003.HeldIcon("SyringeIcon"));
             Assert.Equal(("SyringeIcon", true), (slot.sprite.name, slot.enabled));
+            Assert.NotNull(slot.GetComponent(Game.Type("QueueIconLoader")));
             Object.DestroyImmediate(slot.gameObject);
         }
 

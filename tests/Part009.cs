@@ -16,7 +16,8 @@ namespace Pack.Tests
             Assert.Equal("False", Part009.ExitAfterRun());
             var light = Part009.Lighting(new Color(-0.2f, 0.5f, 1f), -3f);
             Assert.Equal((0f, 0f, 0f), (light.red, light.green, light.intensity));
-            Assert.Equal(0.5f * 2f, Part009.Lighting(new Color(0f, 0.5f, 1f), 2f).green);
+            light = Part009.Lighting(new Color(-0.2f, 0.5f, 1f), 2f);
+            Assert.Equal((0f, 0.5f * 2f), (light.red, light.green));
         }
 
         [Fact]

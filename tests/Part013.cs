@@ -27,6 +27,7 @@ namespace Pack.Tests
             Assert.Equal("False", Part013.AddInteractable(true));
             Assert.Equal("False", Part013.AddInteractable(false));
             Assert.Equal("done", Part013.DestroyChips(true));
+            Assert.Equal("done", Part013.DestroyChips(false));
             Assert.Equal("\"\"", Part013.StormText(false));
             Assert.Equal("\"Storm level 2\"", Part013.StormText(true));
         }

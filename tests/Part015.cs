@@ -29,12 +29,14 @@ namespace Pack.Tests
         public void AnimationGuardsSkipOnlyTheMissingAnimatorOrLayer()
         {
             _ = Game.Instance;
+            int errors = GameHost.Exceptions.Count;
             Assert.Equal("1", Part015.CharacterLands(false));
             Assert.True(Part015.Logged("Animation parameter update deferred: missing Animator on LandingBody") >= 1);
             Assert.Equal("1 LightImpact grounded=True", Part015.CharacterLands(true));
             Assert.Equal("1", Part015.CharacterLands(false, true));
             Assert.Equal("1", Part015.CharacterLands(false, true));
             Assert.Equal(1, Part015.Logged("Animation parameter update deferred: missing Animator on LandingBody; state=EntityStates.SolusMine.SolusMineMain"));
+            Assert.Equal(errors, GameHost.Exceptions.Count);
             int warned = Part015.Logged("Animation request skipped for absent layer 'Impact'");
             Assert.Equal(" updated=0", Part015.PlayOnLayer("Impact"));
             Assert.Equal(warned + 1, Part015.Logged("Animation request skipped for absent layer 'Impact'"));
@@ -121,7 +123,9 @@ namespace Pack.Tests
             Assert.Equal("False ", Part015.PathFromCachedNode(7, false));
             Assert.Equal("False ", Part015.PathFromCachedNode(-2, false));
             Assert.Equal("True 5,9", Part015.PathFromCachedNode(1, false));
+            int errors = GameHost.Exceptions.Count;
             Assert.Equal("local", Part015.RechargeBeamStarts(false));
+            Assert.Equal(errors, GameHost.Exceptions.Count);
             Assert.Equal("netId>0=True", Part015.RechargeBeamStarts(true));
             Assert.Equal("False", Part015.ShieldBlocks(false));
             Assert.Equal("True", Part015.ShieldBlocks(true));

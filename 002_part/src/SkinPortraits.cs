@@ -122,7 +122,7 @@ public sealed class SkinPortraits : BaseUnityPlugin
     }
     void OnDestroy()
     {
-        harmony?.UnpatchAll(harmony.Id);
+        harmony?.UnpatchSelf();
         foreach (Texture2D texture in cache.Values) if (texture) UnityEngine.Object.Destroy(texture);
         cache.Clear(); Instance = null;
     }

@@ -39,7 +39,7 @@ namespace Example.Scenarios
         {
             Addressables.Register("RoR2/Base/Common/VFX/Ice/matIsFrozen.mat", new Material { name = "matIsFrozen" });
             EntityStates.FrozenState frozen = new EntityStates.FrozenState();
-            frozen.OnEnter();
+            new GameObject("FrozenBody").AddComponent<EntityStateMachine>().SetState(frozen);
             return frozen.overlay;
         }
 
@@ -75,12 +75,11 @@ namespace Example.Scenarios
             return Mods.Try(() => Mods.Call(null, Mods.Type("MSU.InteractableModule"), "AddCustomInteractable", "Chests", selection));
         }
 
-        public static string DestroyChips(bool destroyedChip)
+        /// <summary>Destroys a chip animator whose chips have a missing entry, or that has no chips.</summary>
+        public static string DestroyChips(bool withChips)
         {
             RoR2.SolusWeb.ChipAnimator animator = new GameObject("ChipAnimator").AddComponent<RoR2.SolusWeb.ChipAnimator>();
-            Transform chip = new GameObject("Chip").transform;
-            animator.chips = new[] { chip };
-            if (destroyedChip) UnityEngine.Object.DestroyImmediate(chip.gameObject);
+            animator.chips = withChips ? new[] { new GameObject("Chip").transform, null } : null;
             return Mods.Try(() => { Mods.Call(animator, animator.GetType(), "OnDestroy"); return "done"; });
         }
 
@@ -110,7 +109,7 @@ namespace Example.Scenarios
             Console.WriteLine("Lobby loadout button prefab: " + LobbyButtonPrefab()?.name);
             Console.WriteLine("Void raid ramp mover: " + VoidRamp("voidraid", "mdlGTLRampLeft (1)")?.GetType().Name + "; elsewhere: " + (VoidRamp("moon", "mdlGTLRampLeft") == null ? "none" : "set"));
             Console.WriteLine("Interactable added to a stage without categories: " + AddInteractable(true) + "; without a selection: " + AddInteractable(false));
-            Console.WriteLine("Chip animator with a destroyed chip: " + DestroyChips(true));
+            Console.WriteLine("Chip animator with a missing chip: " + DestroyChips(true) + "; with no chips: " + DestroyChips(false));
             Console.WriteLine("Trade offers from 1, none, 2: " + string.Join(",", TradeOffers(1, -1, 2).Select(p => p.value)));
             Console.WriteLine("Storm text with no storm: " + StormText(false) + "; storming: " + StormText(true));
         }

@@ -81,7 +81,7 @@ namespace EntityStates
     public partial class FrozenState : EntityState
     {
         public Material overlay;
-        public void OnEnter() { overlay = RoR2.LegacyResourcesAPI.Load<Material>("Materials/matIsFrozen"); }
+        public override void OnEnter() { overlay = RoR2.LegacyResourcesAPI.Load<Material>("Materials/matIsFrozen"); }
     }
 }
 
