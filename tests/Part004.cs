@@ -1,5 +1,6 @@
 using System;
 using Example.Scenarios;
+using UnityEngine;
 using Xunit;
 
 namespace Pack.Tests
@@ -11,11 +12,47 @@ namespace Pack.Tests
         {
             _ = Game.Instance;
             var stage = Part004.SpawnStage();
-            Assert.Equal(new[] { "PlateMarker:PressurePlate:True", "RepairMarker:BrokenDrone1(Clone):True" }, Part004.ScanStage());
+            Part004.ScanStage();
+            Assert.Equal("PlateMarker", Part004.Marker(stage.plate).wrapper);
+            Assert.Equal("RepairMarker", Part004.Marker(stage.drone).wrapper);
             stage.plate.SetActive(false);
             UnityEngine.Object.Destroy(stage.drone);
-            Assert.Empty(Part004.ScanStage());
-            UnityEngine.Object.Destroy(stage.plate);
+            Part004.ScanStage();
+            Assert.Null(Part004.Marker(stage.plate).wrapper);
+            Assert.Null(Part004.Marker(stage.drone).wrapper);
+            UnityEngine.Object.Destroy(stage.root);
+        }
+
+        [Fact]
+        public void PressedPlateMarkerIsRestyledGreenAndLarger()
+        {
+            _ = Game.Instance;
+            var stage = Part004.SpawnStage();
+            Part004.ScanStage();
+            var image = Part004.Marker(stage.pressed).image;
+            Assert.Equal(new Color(.35f, 1f, .45f), image.color);
+            Assert.Equal(new Vector2(11f, 11f), image.rectTransform.sizeDelta);
+            UnityEngine.Object.Destroy(stage.root);
+        }
+
+        [Fact]
+        public void MarkerShowsTheObjectsPingIcon()
+        {
+            _ = Game.Instance;
+            var stage = Part004.SpawnStage();
+            Part004.ScanStage();
+            Assert.Equal("texShrineChancePing", Part004.Marker(stage.shrine).image.sprite.name);
+            UnityEngine.Object.Destroy(stage.root);
+        }
+
+        [Fact]
+        public void MysteryIconMarkerIsReplaced()
+        {
+            _ = Game.Instance;
+            var stage = Part004.SpawnStage();
+            Part004.ScanStage();
+            Assert.Equal("UniqueMarker", Part004.Marker(stage.chest).wrapper);
+            UnityEngine.Object.Destroy(stage.root);
         }
 
         [Fact]

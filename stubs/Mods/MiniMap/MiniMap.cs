@@ -1,11 +1,13 @@
-// Stand-in for the minimap mod and its MiniMapLibrary (not the real mod): icon sprites are loaded
-// from the game's resource paths once and cached by path; tracked objects carry a kind, a backing
-// component and an active check, with per-kind settings and colours.
+// Stand-in for the minimap mod and its MiniMapLibrary (not the real mod): at start each kind's
+// setting is bound in the plugin's config; the stage's purchases are tracked, each with a kind from
+// its name or token and an active check, and every tracked object gets a map icon under the
+// plugin's canvas; icon sprites are loaded from the game's resource paths once and cached by path.
 using System;
 using System.Collections.Generic;
 using BepInEx;
 using RoR2;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace MiniMapMod
 {
@@ -17,6 +19,18 @@ namespace MiniMapMod
         private MiniMapLibrary.Range3D TrackedDimensions = new MiniMapLibrary.Range3D();
         private bool Enable = true;
         private bool ScannedStaticObjects;
+        private Transform canvas;
+
+        void Awake()
+        {
+            foreach (MiniMapLibrary.InteractableKind kind in Enum.GetValues(typeof(MiniMapLibrary.InteractableKind)))
+                MiniMapLibrary.Settings.Register(kind, new MiniMapLibrary.InteractableSetting { Config = new MiniMapLibrary.InteractableConfig
+                {
+                    Enabled = Config.Bind(kind.ToString(), "Enabled", true, "Show " + kind + " markers on the map."),
+                    IconPath = Config.Bind(kind.ToString(), "IconPath", "Textures/MiscIcons/texMysteryIcon", "Resource path of the " + kind + " icon."),
+                } });
+            canvas = new GameObject("MiniMap Canvas", typeof(RectTransform), typeof(Canvas)).transform;
+        }
 
         /// <summary>The minimap's scan of a new stage: static objects once, then the dynamic ones.</summary>
         public void ScanScene()
@@ -25,7 +39,17 @@ namespace MiniMapMod
             if (!ScannedStaticObjects) { ScanStaticTypes(); ScannedStaticObjects = true; }
         }
 
-        private void ScanStaticTypes() { }
+        /// <summary>Tracks each purchase on the stage: shrines, chests, drones and turrets by name or token, anything else as a utility.</summary>
+        private void ScanStaticTypes()
+        {
+            foreach (PurchaseInteraction purchase in UnityEngine.Object.FindObjectsOfType<PurchaseInteraction>())
+            {
+                string n = (purchase.name + " " + purchase.contextToken).ToUpperInvariant();
+                MiniMapLibrary.InteractableKind kind = n.Contains("SHRINE") ? MiniMapLibrary.InteractableKind.Shrine : n.Contains("CHEST") ? MiniMapLibrary.InteractableKind.Chest
+                    : n.Contains("DRONE") || n.Contains("TURRET") ? MiniMapLibrary.InteractableKind.Drone : MiniMapLibrary.InteractableKind.Utility;
+                TrackedObjects.Add(new MiniMapLibrary.Scanner.TrackedObject<PurchaseInteraction>(kind, purchase.gameObject, null) { BackingObject = purchase, ActiveChecker = p => p && p.available });
+            }
+        }
 
         private void ClearDynamicTrackedObjects()
         {
@@ -41,8 +65,29 @@ namespace MiniMapMod
             ScannedStaticObjects = false;
         }
 
-        /// <summary>Each frame: every tracked object checks whether it is still active.</summary>
-        private void UpdateIconPositions() { foreach (MiniMapLibrary.ITrackedObject item in TrackedObjects) item.CheckActive(); }
+        /// <summary>Each frame: a tracked object without a map icon gets one at its place, then every tracked object checks whether it is still active.</summary>
+        private void UpdateIconPositions()
+        {
+            foreach (MiniMapLibrary.ITrackedObject item in TrackedObjects)
+            {
+                if (!item.MinimapTransform && item.gameObject) item.MinimapTransform = NewIcon(item);
+                item.CheckActive();
+            }
+        }
+
+        private RectTransform NewIcon(MiniMapLibrary.ITrackedObject item)
+        {
+            GameObject icon = new GameObject(item.gameObject.name + " icon", typeof(RectTransform), typeof(Image));
+            icon.transform.SetParent(canvas, false);
+            Image image = icon.GetComponent<Image>();
+            image.sprite = SpriteManager.GetSprite(item.InteractableType);
+            image.color = MiniMapLibrary.Settings.GetColor(item.InteractableType, item.Active);
+            RectTransform rect = (RectTransform)icon.transform;
+            Vector3 position = item.gameObject.transform.position;
+            rect.anchoredPosition = new Vector2(position.x, position.z);
+            rect.sizeDelta = new Vector2(10f, 10f);
+            return rect;
+        }
         void Update() { if (Enable) UpdateIconPositions(); }
     }
 }
@@ -62,7 +107,7 @@ namespace MiniMapLibrary
     public static partial class Settings
     {
         private static readonly Dictionary<InteractableKind, InteractableSetting> settings = new Dictionary<InteractableKind, InteractableSetting>();
-        /// <summary>Stand-in only: what the minimap's config binding does for one kind.</summary>
+        /// <summary>What the minimap's config binding at its start does for one kind.</summary>
         public static void Register(InteractableKind kind, InteractableSetting setting) { settings[kind] = setting; }
         public static InteractableSetting GetSetting(InteractableKind kind) { return settings.TryGetValue(kind, out InteractableSetting s) ? s : new InteractableSetting(); }
         public static Color GetColor(InteractableKind kind, bool active) { InteractableSetting s = GetSetting(kind); return active ? s.ActiveColor : s.InactiveColor; }
