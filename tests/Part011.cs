@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Example.Scenarios;
 using UnityEngine;
 using Xunit;
@@ -12,10 +13,23 @@ namespace Pack.Tests
         {
             _ = Game.Instance;
             var shown = Part011.ShowCounter();
-            Assert.Matches(@"^Game: \d+ FPS  \|  \d+\.\d ms\nFG: unavailable$", shown.text);
+            Match text = Regex.Match(shown.text, @"^Game: (\d+) FPS  \|  (\d+\.\d) ms\nOutput: (\d+) FPS \(FG\)$");
+            Assert.True(text.Success, shown.text);
+            // The window is timed by the scenario, a little apart from the plugin's own clock.
+            void Near(double expected, int group) => Assert.InRange(double.Parse(text.Groups[group].Value), expected * .85, expected * 1.15);
+            Near(shown.frames / shown.seconds, 1);
+            Near(1000 * shown.seconds / shown.frames, 2);
+            Near(shown.presented / shown.seconds, 3);
             Assert.Equal(RenderMode.ScreenSpaceCamera, shown.canvas.renderMode);
             Assert.Same(shown.camera, shown.canvas.worldCamera);
             Assert.Equal(shown.camera.nearClipPlane + .1f, shown.canvas.planeDistance);
+        }
+
+        [Fact]
+        public void FrameGenerationSwitchedOffOrMissingIsNamed()
+        {
+            _ = Game.Instance;
+            Assert.Equal(("FG: off", "FG: unavailable"), Part011.FrameGenerationOffThenMissing());
         }
 
         [Fact]
