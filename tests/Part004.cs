@@ -24,7 +24,7 @@ namespace Pack.Tests
         }
 
         [Fact]
-        public void PressedPlateMarkerIsRestyledGreenAndLarger()
+        public void MarkersAreRestyledShowPingIconsAndReplaceMysteryIcons()
         {
             _ = Game.Instance;
             var stage = Part004.SpawnStage();
@@ -32,25 +32,7 @@ namespace Pack.Tests
             var image = Part004.Marker(stage.pressed).image;
             Assert.Equal(new Color(.35f, 1f, .45f), image.color);
             Assert.Equal(new Vector2(11f, 11f), image.rectTransform.sizeDelta);
-            UnityEngine.Object.Destroy(stage.root);
-        }
-
-        [Fact]
-        public void MarkerShowsTheObjectsPingIcon()
-        {
-            _ = Game.Instance;
-            var stage = Part004.SpawnStage();
-            Part004.ScanStage();
             Assert.Equal("texShrineChancePing", Part004.Marker(stage.shrine).image.sprite.name);
-            UnityEngine.Object.Destroy(stage.root);
-        }
-
-        [Fact]
-        public void MysteryIconMarkerIsReplaced()
-        {
-            _ = Game.Instance;
-            var stage = Part004.SpawnStage();
-            Part004.ScanStage();
             Assert.Equal("UniqueMarker", Part004.Marker(stage.chest).wrapper);
             UnityEngine.Object.Destroy(stage.root);
         }
