@@ -144,11 +144,11 @@ namespace Pack.Tests
         }
 
         [Fact]
-        public void PerformanceReportCoversIntermissionRunsOnly()
+        public void PerformanceReportCoversStageRunsOnly()
         {
             _ = Game.Instance;
-            Assert.Equal(3, Part015.PerformanceReport(SceneType.Intermission));
-            Assert.Equal(0, Part015.PerformanceReport(SceneType.Stage));
+            Assert.Equal(3, Part015.PerformanceReport(SceneType.Stage));
+            Assert.Equal(0, Part015.PerformanceReport(SceneType.Intermission));
             object histogram = Activator.CreateInstance(Game.Type("FrameIntervalHistogram"));
             Assert.Equal(-1, Game.Call(histogram, "PercentileBucket", 0.5));
             foreach (float ms in new[] { 16.7f, 16.2f, 0f, float.NaN, float.PositiveInfinity, 1500f }) Game.Call(histogram, "Add", ms);

@@ -93,8 +93,8 @@ public sealed class RuntimePerformanceReport : IDisposable {
     public void SampleFrame() {
         if (!Recording || !focused || Time.timeScale == 0f) { scene = null; return; }
         var current = SceneCatalog.mostRecentSceneDef;
-        // Only scenes whose type is Intermission are sampled; any other scene clears the baseline.
-        if (!current || current.sceneType != SceneType.Intermission) { scene = null; return; }
+        // Only scenes whose type is Stage are sampled; any other scene clears the baseline.
+        if (!current || current.sceneType != SceneType.Stage) { scene = null; return; }
         // The first frame of a new scene only records the scene, so the interval spanning the load
         // is excluded.
         if (scene != current) { scene = current; return; }

@@ -276,7 +276,7 @@ namespace Example.Scenarios
             return stats["conditionalProcs"](body);
         }
 
-        /// <summary>A run plays frames on an intermission scene with a minimap scan each, then ends; returns the report lines logged.</summary>
+        /// <summary>A run plays frames on a scene of the given type with a minimap scan each, then ends; returns the report lines logged.</summary>
         public static int PerformanceReport(SceneType sceneType)
         {
             int before = Logged("Performance ");
@@ -312,7 +312,7 @@ namespace Example.Scenarios
             Console.WriteLine("Recharge beam with a local-only visual: " + RechargeBeamStarts(false) + "; networked: " + RechargeBeamStarts(true));
             Console.WriteLine("Shield blocks a hit without a collider: " + ShieldBlocks(false) + "; with one: " + ShieldBlocks(true));
             Console.WriteLine("Proc stats for 10% bleed and a missile launcher, luck 1: " + ProcStats(1f, RoR2Content.Items.Missile).Replace("\n", " | "));
-            Console.WriteLine("Performance report lines after an intermission run: " + PerformanceReport(SceneType.Intermission));
+            Console.WriteLine("Performance report lines after a stage run: " + PerformanceReport(SceneType.Stage));
         }
     }
 }
