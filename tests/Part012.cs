@@ -12,7 +12,8 @@ namespace Pack.Tests
             var o = Part012.SyncOnce();
             Assert.Same(o.catalog, o.stale.skins);
             Assert.Same(o.catalog, o.inactive.skins);
-            Assert.Contains("Synchronized 2 survivor display skin lists with SkinCatalog. Client-side cosmetics only.", o.log);
+            Assert.Same(o.catalog, o.unset.skins);
+            Assert.Contains("Synchronized 3 survivor display skin lists with SkinCatalog. Client-side cosmetics only.", o.log);
         }
 
         [Fact]

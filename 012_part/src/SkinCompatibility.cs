@@ -30,7 +30,7 @@ public class SkinCompatibility : BaseUnityPlugin {
 			foreach (var ctl in def.displayPrefab.GetComponentsInChildren<ModelSkinController>(true)) {
 				// Counts only controllers whose list actually changed, so an already matching
 				// prefab adds nothing to the logged total.
-				if (!ctl.skins.SequenceEqual(skins)) { ctl.skins = skins; synced++; }
+				if (ctl.skins == null || !ctl.skins.SequenceEqual(skins)) { ctl.skins = skins; synced++; }
 			}
 			foreach (var skin in skins) {
 				if (!skin || skin.name != "AnakinMerc" || !skin.skinDefParams || !skin.rootObject)

@@ -13,7 +13,7 @@ namespace Example.Scenarios
     {
         public sealed class Outcome
         {
-            public ModelSkinController stale, matching, inactive;
+            public ModelSkinController stale, matching, inactive, unset;
             public SkinDef[] catalog;
             public SkinDef anakin, badLayout;
             public Renderer body, sword;
@@ -49,7 +49,7 @@ namespace Example.Scenarios
             return skin;
         }
 
-        /// <summary>Registers a survivor whose display prefab has a stale and an inactive controller,
+        /// <summary>Registers a survivor whose display prefab has a stale, an inactive and a list-less controller,
         /// one already matching, one with no display prefab, and AnakinMerc skins of a good and a
         /// bad layout; then makes the catalogs available and steps frames.</summary>
         public static Outcome SyncOnce()
@@ -74,6 +74,9 @@ namespace Example.Scenarios
             hidden.SetActive(false);
             o.inactive = hidden.AddComponent<ModelSkinController>();
             o.inactive.skins = new[] { o.catalog[0] };
+            GameObject unset = new GameObject("mdlUnset");
+            unset.transform.SetParent(merc.displayPrefab.transform);
+            o.unset = unset.AddComponent<ModelSkinController>();
             SurvivorCatalog.Register(merc);
 
             SurvivorDef matching = ScriptableObject.CreateInstance<SurvivorDef>();
@@ -106,7 +109,7 @@ namespace Example.Scenarios
         public static void Run()
         {
             Outcome o = SyncOnce();
-            Console.WriteLine("Display skins synced: " + (o.stale.skins == o.catalog && o.inactive.skins == o.catalog));
+            Console.WriteLine("Display skins synced: " + (o.stale.skins == o.catalog && o.inactive.skins == o.catalog && o.unset.skins == o.catalog));
             SkinDefParams p = o.anakin.skinDefParams;
             Console.WriteLine("AnakinMerc rebound: " + (p.meshReplacements[0].renderer == o.body && p.rendererInfos[1].renderer == o.sword
                 && o.anakin.meshReplacements[1].renderer == o.sword && o.runtimeSkinCleared));
