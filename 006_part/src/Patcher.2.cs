@@ -26,7 +26,7 @@ var marker=dll+".parlay-patch-source";if(File.Exists(marker)&&File.ReadAllText(m
 if(hash!=p[2]){log.LogWarning("Unreviewed "+p[1]+"; compatibility change skipped. Recheck its official update.");continue;}
 // Every plugin subfolder is a search directory, so references between plugins resolve while the
 // module is rewritten and written back.
-var resolver=new DefaultAssemblyResolver();resolver.AddSearchDirectory(BepInEx.Paths.ManagedPath);resolver.AddSearchDirectory(BepInEx.Paths.BepInExRootPath+"/core");foreach(var d in Directory.GetDirectories(plugins,"*",SearchOption.AllDirectories))resolver.AddSearchDirectory(d);
+using var resolver=new DefaultAssemblyResolver();resolver.AddSearchDirectory(BepInEx.Paths.ManagedPath);resolver.AddSearchDirectory(BepInEx.Paths.BepInExRootPath+"/core");foreach(var d in Directory.GetDirectories(plugins,"*",SearchOption.AllDirectories))resolver.AddSearchDirectory(d);
 // The backup is copied only if none exists yet, so it always keeps the first unpatched file, even
 // after an update. The new image is written beside the target before it replaces it, so a failed
 // write leaves the plugin unchanged.

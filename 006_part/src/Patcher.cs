@@ -45,7 +45,7 @@ public static class Patcher
         {
             if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#")) continue;
             // Field 0 is the Transform rule name, field 1 the DLL file name, and field 2 the
-            // expected hash of the unmodified file.
+            // expected hash of the unmodified file; field 3, a note, is not read.
             string[] a = line.Split('\t');
             if (a.Length != 4) throw new InvalidDataException("Invalid compatibility rule");
             foreach (string path in files[a[1]])
@@ -66,7 +66,7 @@ public static class Patcher
                 if (actual != a[2]) { log.LogWarning("Unreviewed " + a[1] + "; compatibility change skipped. Recheck its official update."); continue; }
                 // References are resolved from the game's managed folder, BepInEx core and every
                 // plugin folder, so types used by Transform and Write can be found.
-                DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
+                using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
                 resolver.AddSearchDirectory(Paths.ManagedPath);
                 resolver.AddSearchDirectory(Paths.BepInExRootPath + "/core");
                 if (folders == null) folders = Directory.GetDirectories(plugins, "*", SearchOption.AllDirectories);
