@@ -148,9 +148,9 @@ public class MiniMapDlcSupport : BaseUnityPlugin {
 			GameObject obj = CanonicalObject(behaviour.gameObject);
 			if (!obj || obj.GetComponentInParent<CharacterBody>() || present.Contains(obj)) continue;
 			var key = KeyFor(obj);
-			// With station markers turned off, any interactable whose symbol is DroneCombine or
-			// DroneUpgrade is skipped.
-			if (!stationEnabled.Value && InteractableIconArt.SymbolFor(key) is "DroneCombine" or "DroneUpgrade") continue;
+			// With station markers turned off, any interactable whose key names a drone station is
+			// skipped.
+			if (!stationEnabled.Value && MiniMapIconPolicy.IsDroneStation(key, "")) continue;
 			var kind = MiniMapIconPolicy.FallbackKind(key, obj.name);
 			var setting = MiniMapLibrary.Settings.GetSetting(kind); if (setting.Config == null || !setting.Config.Enabled.Value) continue;
 			var marker = new MiniMapLibrary.Scanner.TrackedObject<MonoBehaviour>(kind, obj, null) { BackingObject = behaviour, ActiveChecker = (Func<MonoBehaviour, bool>)IsAvailable, DynamicObject = false };

@@ -509,9 +509,9 @@ public class MiniMapDlcSupport : BaseUnityPlugin
                     // known.
                     if (!obj || IsExplosive(obj) || obj.GetComponentInParent<CharacterBody>() || known.Contains(obj)) continue;
                     string key = KeyFor(obj);
-                    // With the station option off, objects whose key maps to the DroneCombine or
-                    // DroneUpgrade art symbol are dropped here; the provider pass uses a name test instead.
-                    if (!stationEnabled.Value && InteractableIconArt.SymbolFor(key) is "DroneCombine" or "DroneUpgrade") continue;
+                    // With the station option off, objects whose whole key names a drone station are
+                    // dropped here; the provider pass tests the name alone.
+                    if (!stationEnabled.Value && MiniMapIconPolicy.IsDroneStation(key, "")) continue;
                     var kind = MiniMapIconPolicy.FallbackKind(key, obj.name);
                     var setting = Settings.GetSetting(kind);
                     if (setting.Config == null || !setting.Config.Enabled.Value) continue;
