@@ -52,9 +52,9 @@ using UnityEngine;
             Patch(h,"SS2.EtherealDifficulty","ResetAll","GuardMissingDifficultyReset");
             // The pool guard is a prefix, so it is installed here directly, because Patch only
             // installs transpilers.
-            var skinData=FindExactType("MSU.InteractableModule");
-            if(skinData!=null)h.Patch(
-                AccessTools.Method(skinData,"AddCustomInteractables"),
+            var interactableModule=FindExactType("MSU.InteractableModule");
+            if(interactableModule!=null)h.Patch(
+                AccessTools.Method(interactableModule,"AddCustomInteractables"),
                 prefix:new HarmonyMethod(typeof(CombinedRuntimeSupport),nameof(HasInteractablePool)));
             var t=typeof(SurvivorMannequinSlotController);
             survivor=AccessTools.Property(t,"currentSurvivorDef");loadout=AccessTools.Field(t,"currentLoadout");
