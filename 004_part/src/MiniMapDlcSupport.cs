@@ -263,26 +263,26 @@ public class MiniMapDlcSupport : BaseUnityPlugin
         markerSize = Config.Bind("Icons", "Missing icon size", 9f, new ConfigDescription("Size of added missing-interactable markers; existing markers keep their original size.", new AcceptableValueRange<float>(6f, 24f)));
         // Bound, but the returned entry is discarded and no code here reads it.
         Config.Bind("Icons", "Drone station size", 9f, "Legacy station-size setting retained for compatibility.");
-        var patches = harmony = new Harmony("ClientSideRepairs.MiniMapDlcSupport");
+        harmony = new Harmony("ClientSideRepairs.MiniMapDlcSupport");
         var plugin = AccessTools.TypeByName("MiniMapMod.MiniMapPlugin");
         // The arguments after the target are prefix, postfix, transpiler, finalizer and IL
         // manipulator; this is the only prefix, and the other hooks run as postfixes.
-        patches.Patch(
+        harmony.Patch(
             AccessTools.Method(plugin, "ClearDynamicTrackedObjects"),
             new HarmonyMethod(typeof(MiniMapDlcSupport), nameof(ClearDynamicMarkers)), null, null, null, null);
-        patches.Patch(
+        harmony.Patch(
             AccessTools.Method(plugin, "ScanStaticTypes"), null,
             new HarmonyMethod(typeof(MiniMapDlcSupport), nameof(UpdateMarkers)), null, null, null);
-        patches.Patch(
+        harmony.Patch(
             AccessTools.Method(plugin, "Reset"), null,
             new HarmonyMethod(typeof(MiniMapDlcSupport), nameof(ResetScan)), null, null, null);
-        patches.Patch(
+        harmony.Patch(
             AccessTools.Method(plugin, "ScanScene"), null,
             new HarmonyMethod(typeof(MiniMapDlcSupport), nameof(RefreshRepairDrones)), null, null, null);
         // Creating the delegate this way needs a static method with exactly this signature; the
         // lookup happens once here.
         getPingIcon = (Func<GameObject, Sprite>)Delegate.CreateDelegate(typeof(Func<GameObject, Sprite>), AccessTools.Method(typeof(PingIndicator), "GetInteractableIcon", new[] { typeof(GameObject) }));
-        patches.Patch(
+        harmony.Patch(
             AccessTools.Method(plugin, "UpdateIconPositions"), null,
             new HarmonyMethod(typeof(MiniMapDlcSupport), nameof(ApplyPingMapIcons)), null, null, null);
         Logger.LogInfo("Minimap world-object icons follow native and modded ping icons; repairable drone markers retained.");
@@ -386,7 +386,7 @@ public class MiniMapDlcSupport : BaseUnityPlugin
         {
             // Indexes current repair markers by object; a later duplicate for the same object
             // overwrites the earlier one.
-            foreach (var item in ___TrackedObjects) if (item is RepairMarker && item.gameObject) existing[item.gameObject] = (RepairMarker)item;
+            foreach (var item in ___TrackedObjects) if (item is RepairMarker repair && item.gameObject) existing[item.gameObject] = repair;
             // Backward iteration keeps RemoveAt from skipping items; any other entry sharing an
             // object with a RepairMarker is destroyed so the drone shows one marker.
             for (int i = ___TrackedObjects.Count - 1; i >= 0; --i)
@@ -641,7 +641,7 @@ public class MiniMapDlcSupport : BaseUnityPlugin
         if (c is PurchaseInteraction p) return p.available;
         if (c is GenericInteraction g) return g.interactability == Interactability.Available;
         if (c is DroneScrapperPickerController s) return s.available;
-        if (c is DroneCombinerController && stationBusy != null) return !stationBusy((DroneCombinerController)c);
+        if (c is DroneCombinerController combiner && stationBusy != null) return !stationBusy(combiner);
         return true;
     }
 
