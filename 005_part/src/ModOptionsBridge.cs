@@ -66,15 +66,14 @@ public class ModOptionsBridge : BaseUnityPlugin
 
     private BaseOption MakeOption(ConfigEntryBase entry, string guid)
     {
-        if (entry is ConfigEntry<bool>) return new CheckBoxOption((ConfigEntry<bool>)(object)entry, true);
-        if (entry is ConfigEntry<int>) return new IntFieldOption((ConfigEntry<int>)(object)entry, true);
-        if (entry is ConfigEntry<float>) return new FloatFieldOption((ConfigEntry<float>)(object)entry, true);
-        if (entry is ConfigEntry<string>) return new StringInputFieldOption((ConfigEntry<string>)(object)entry, true);
-        if (entry is ConfigEntry<KeyboardShortcut>) return new KeyBindOption((ConfigEntry<KeyboardShortcut>)(object)entry, true);
+        if (entry is ConfigEntry<bool> boolEntry) return new CheckBoxOption(boolEntry, true);
+        if (entry is ConfigEntry<int> intEntry) return new IntFieldOption(intEntry, true);
+        if (entry is ConfigEntry<float> floatEntry) return new FloatFieldOption(floatEntry, true);
+        if (entry is ConfigEntry<string> stringEntry) return new StringInputFieldOption(stringEntry, true);
+        if (entry is ConfigEntry<KeyboardShortcut> shortcutEntry) return new KeyBindOption(shortcutEntry, true);
         if (entry.SettingType.IsEnum) return new ChoiceOption(entry, true);
-        if (entry is ConfigEntry<long>)
+        if (entry is ConfigEntry<long> original)
         {
-            ConfigEntry<long> original = (ConfigEntry<long>)(object)entry;
             // A long outside the int range gets no option, because the cast would wrap. For
             // example, 3000000000 is above 2147483647.
             if (original.Value < int.MinValue || original.Value > int.MaxValue) return null;
