@@ -46,9 +46,9 @@ public static class Patcher
             if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#")) continue;
             // Field 0 is the Transform rule name, field 1 the DLL file name, and field 2 the
             // expected hash of the unmodified file; field 3, a note, is not read.
-            string[] a = line.Split('\t');
-            if (a.Length != 4) throw new InvalidDataException("Invalid compatibility rule");
-            foreach (string path in files[a[1]])
+            string[] fields = line.Split('\t');
+            if (fields.Length != 4) throw new InvalidDataException("Invalid compatibility rule");
+            foreach (string path in files[fields[1]])
             {
                 string actual;
                 // BitConverter.ToString gives dash-separated uppercase hex; without the dashes
@@ -63,7 +63,7 @@ public static class Patcher
                 if (File.Exists(marker) && File.ReadAllText(marker).Trim() == actual) continue;
                 // The file is neither this patcher's output nor the reviewed original, so it is
                 // left alone.
-                if (actual != a[2]) { log.LogWarning("Unreviewed " + a[1] + "; compatibility change skipped. Recheck its official update."); continue; }
+                if (actual != fields[2]) { log.LogWarning("Unreviewed " + fields[1] + "; compatibility change skipped. Recheck its official update."); continue; }
                 // References are resolved from the game's managed folder, BepInEx core and every
                 // plugin folder, so types used by Transform and Write can be found.
                 using DefaultAssemblyResolver resolver = new DefaultAssemblyResolver();
@@ -71,12 +71,11 @@ public static class Patcher
                 resolver.AddSearchDirectory(Paths.BepInExRootPath + "/core");
                 if (folders == null) folders = Directory.GetDirectories(plugins, "*", SearchOption.AllDirectories);
                 foreach (string folder in folders) resolver.AddSearchDirectory(folder);
-                string target = path;
                 // InMemory reads the whole file up front, so no handle on the path is kept open
                 // during the copy and replace below.
-                using (AssemblyDefinition module = AssemblyDefinition.ReadAssembly(target, new ReaderParameters { AssemblyResolver = resolver, InMemory = true }))
+                using (AssemblyDefinition module = AssemblyDefinition.ReadAssembly(path, new ReaderParameters { AssemblyResolver = resolver, InMemory = true }))
                 {
-                    Transform(module, a[0]);
+                    Transform(module, fields[0]);
                     // Writing to a sibling file first means a failing Write leaves the plugin
                     // untouched; File.Replace then swaps it in without making a backup of its own.
                     string output = path + ".parlay-new";
@@ -90,7 +89,7 @@ public static class Patcher
                 // at the top of the loop recognises this file on the next start.
                 using (SHA256 sha = SHA256.Create()) using (FileStream stream = File.OpenRead(path))
                     File.WriteAllText(marker, BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""));
-                log.LogInfo("Applied reviewed compatibility change: " + a[0] + " to " + a[1]);
+                log.LogInfo("Applied reviewed compatibility change: " + fields[0] + " to " + fields[1]);
             }
         }
     }
@@ -161,7 +160,7 @@ public static class Patcher
             TypeReference reference = m.ImportReference(laser.Parameters[0].ParameterType);
             FieldReference field = m.ImportReference(game.MainModule.GetType("RoR2.InputBankTest/AimRayInfo").Fields.Single(x => x.Name == "ray"));
             // Single throws unless exactly one Invoke on orig_UpdateLaser exists.
-            Instruction invoke = hook.Body.Instructions.Single(x => x.Operand is MethodReference && ((MethodReference)x.Operand).DeclaringType.Name == "orig_UpdateLaser" && ((MethodReference)x.Operand).Name == "Invoke");
+            Instruction invoke = hook.Body.Instructions.Single(x => x.Operand is MethodReference called && called.DeclaringType.Name == "orig_UpdateLaser" && called.Name == "Invoke");
             ((MethodReference)invoke.Operand).Parameters[1].ParameterType = reference;
             hook.Parameters[2].ParameterType = reference;
             VariableDefinition temp = new VariableDefinition(rayType);
@@ -328,10 +327,10 @@ public static class Patcher
             // The new references are bound to the Mono.Cecil assembly the plugin already
             // references; Single throws if there is none.
             AssemblyNameReference cecil = m.AssemblyReferences.Single(x => x.Name == "Mono.Cecil");
-            TypeReference Instr = new TypeReference("Mono.Cecil.Cil", "Instruction", m, cecil);
-            TypeReference Mref = new TypeReference("Mono.Cecil", "MethodReference", m, cecil), member = new TypeReference("Mono.Cecil", "MemberReference", m, cecil),
+            TypeReference instruction = new TypeReference("Mono.Cecil.Cil", "Instruction", m, cecil);
+            TypeReference methodReference = new TypeReference("Mono.Cecil", "MethodReference", m, cecil), member = new TypeReference("Mono.Cecil", "MemberReference", m, cecil),
                 type = new TypeReference("Mono.Cecil", "TypeReference", m, cecil);
-            var operand = Method(Instr, "get_Operand", m.TypeSystem.Object); operand.HasThis = true;
+            var operand = Method(instruction, "get_Operand", m.TypeSystem.Object); operand.HasThis = true;
             var name = Method(member, "get_Name", m.TypeSystem.String); name.HasThis = true;
             var declaring = Method(member, "get_DeclaringType", type); declaring.HasThis = true;
             var full = Method(type, "get_FullName", m.TypeSystem.String); full.HasThis = true;
@@ -339,12 +338,12 @@ public static class Patcher
             ILProcessor cil = method.Body.GetILProcessor(); Instruction ret = method.Body.Instructions.Last(); method.Body.Instructions.Remove(ret);
             Instruction allow = Instruction.Create(OpCodes.Ldc_I4_1), block = Instruction.Create(OpCodes.Ldc_I4_0);
             // InitLocals is set because a local is added to a body that may have had none.
-            VariableDefinition item = new VariableDefinition(Mref); method.Body.Variables.Add(item); method.Body.InitLocals = true;
+            VariableDefinition item = new VariableDefinition(methodReference); method.Body.Variables.Add(item); method.Body.InitLocals = true;
             cil.Emit(OpCodes.Brtrue, allow);
             // If the original result was false, this checks whether the instruction's operand is a
             // MethodReference named SpawnJunkDrop declared on JunkDroneRandomItems and returns
             // that comparison; a non-method operand returns false.
-            cil.Emit(OpCodes.Ldarg_1); cil.Emit(OpCodes.Callvirt, operand); cil.Emit(OpCodes.Isinst, Mref); cil.Emit(OpCodes.Stloc, item);
+            cil.Emit(OpCodes.Ldarg_1); cil.Emit(OpCodes.Callvirt, operand); cil.Emit(OpCodes.Isinst, methodReference); cil.Emit(OpCodes.Stloc, item);
             cil.Emit(OpCodes.Ldloc, item); cil.Emit(OpCodes.Brfalse, block);
             cil.Emit(OpCodes.Ldloc, item); cil.Emit(OpCodes.Callvirt, name); cil.Emit(OpCodes.Ldstr, "SpawnJunkDrop"); cil.Emit(OpCodes.Call, equal); cil.Emit(OpCodes.Brfalse, block);
             cil.Emit(OpCodes.Ldloc, item); cil.Emit(OpCodes.Callvirt, declaring); cil.Emit(OpCodes.Callvirt, full);
