@@ -88,11 +88,10 @@ public class SharedRunSupport : BaseUnityPlugin {
         harmony.Patch(AccessTools.Method(typeof(LinearColor), "Convert", new[] { typeof(Color), typeof(float) }), new HarmonyMethod(typeof(SharedRunSupport), "ClampInvalidLighting"));
         harmony.Patch(AccessTools.Method(typeof(RoR2.Items.CursedBookBodyBehavior), "OnInventoryChanged"), null, null, new HarmonyMethod(typeof(SharedRunSupport), "GuardBookAttachment"));
         harmony.Patch(AccessTools.Method(typeof(RoR2.SceneExitController), "CleanupLoadModifiers"), new HarmonyMethod(typeof(SharedRunSupport), "GuardRunCleanup"));
-        Type audio = typeof(PointSoundManager);
         int emitterGuards = 0;
         // Both visibility flags are needed to reach every static EmitSoundLocal overload; only
         // two-parameter overloads are taken.
-        foreach (var method in audio.GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name == "EmitSoundLocal" && m.GetParameters().Length == 2)) {
+        foreach (var method in typeof(PointSoundManager).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Where(m => m.Name == "EmitSoundLocal" && m.GetParameters().Length == 2)) {
             harmony.Patch(method, null, null, new HarmonyMethod(typeof(SharedRunSupport), "GuardEmitter"));
             emitterGuards++;
         }
@@ -343,20 +342,20 @@ public class SharedRunSupport : BaseUnityPlugin {
         TeleporterInteraction interaction = go.GetComponent<TeleporterInteraction>();
         Transform mesh = go.transform.Find("TeleporterBaseMesh");
         Transform built = mesh ? mesh.Find("BuiltInEffects") : null;
-        bool up = zone && interaction && mesh && mesh.GetComponent<Renderer>() && built && mesh.Find("TeleporterProngMesh") && mesh.Find("SurfaceHeight/TeleporterBeacon") && zone.radiusIndicator;
+        bool compatible = zone && interaction && mesh && mesh.GetComponent<Renderer>() && built && mesh.Find("TeleporterProngMesh") && mesh.Find("SurfaceHeight/TeleporterBeacon") && zone.radiusIndicator;
         foreach (string path in particlePaths) {
-            // The loops stop at the first missing piece; up carries the combined result through
-            // both of them.
-            if (!up) break;
+            // The loops stop at the first missing piece; compatible carries the combined result
+            // through both of them.
+            if (!compatible) break;
             var effect = built.Find(path);
-            up = effect && effect.GetComponent<ParticleSystem>();
+            compatible = effect && effect.GetComponent<ParticleSystem>();
         }
         foreach (string path in lightPaths) {
-            if (!up) break;
+            if (!compatible) break;
             var effect = built.Find(path);
-            up = effect && effect.GetComponent<Light>();
+            compatible = effect && effect.GetComponent<Light>();
         }
-        if (!up) {
+        if (!compatible) {
             if (reported.Add(go.name)) log.LogWarning("Kept native special teleporter without incompatible Starstorm model extension: " + go.name);
             return null;
         }
