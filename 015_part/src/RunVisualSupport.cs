@@ -92,10 +92,10 @@ public class RunVisualSupport : BaseUnityPlugin
         // GuardAbsentPanel throws unless it finds exactly one match, so a changed method layout
         // makes this Patch call fail instead of being half-patched.
         harmony.Patch(original, transpiler: new HarmonyMethod(typeof(RunVisualSupport), nameof(GuardAbsentPanel)));
-        var notificationType = AccessTools.TypeByName("LookingGlass.ItemStatsNameSpace.ItemStats");
+        var itemStats = AccessTools.TypeByName("LookingGlass.ItemStatsNameSpace.ItemStats");
         // Prefix returning false skips PutLastNotificationFirst when the master's queue has no
         // notifications.
-        harmony.Patch(AccessTools.Method(notificationType, "PutLastNotificationFirst"), prefix: new HarmonyMethod(typeof(RunVisualSupport), nameof(HasNotification)));
+        harmony.Patch(AccessTools.Method(itemStats, "PutLastNotificationFirst"), prefix: new HarmonyMethod(typeof(RunVisualSupport), nameof(HasNotification)));
         harmony.Patch(AccessTools.Method(typeof(LogBook.LogBookController), "GetMonsterStatus"), prefix: new HarmonyMethod(typeof(RunVisualSupport), nameof(ValidMonsterEntry)));
         harmony.Patch(AccessTools.Method(typeof(LogBook.LogBookController), "GetSurvivorStatus"), prefix: new HarmonyMethod(typeof(RunVisualSupport), nameof(ValidSurvivorEntry)));
         harmony.Patch(AccessTools.Method(typeof(EntityStates.BaseCharacterMain), "UpdateAnimationParameters"), prefix: new HarmonyMethod(typeof(RunVisualSupport), nameof(HasAnimator)));
@@ -254,7 +254,7 @@ public class RunVisualSupport : BaseUnityPlugin
     public static IEnumerable<CodeInstruction> GuardDroneLookups(IEnumerable<CodeInstruction> source)
     {
         var input = new List<CodeInstruction>(source);
-        int changed = 0;
+        int locatorChanges = 0;
         int chestChanges = 0;
         int attributesChanges = 0;
         foreach (CodeInstruction instruction in input)
@@ -263,14 +263,14 @@ public class RunVisualSupport : BaseUnityPlugin
             if (called == null || called.Name != "TryGetComponent" || !called.IsGenericMethod) continue;
             var target = called.GetGenericArguments()[0];
             string replacement = null;
-            if (called.DeclaringType == typeof(Component) && target == typeof(EntityLocator)) { replacement = nameof(TryLocator); changed++; }
+            if (called.DeclaringType == typeof(Component) && target == typeof(EntityLocator)) { replacement = nameof(TryLocator); locatorChanges++; }
             if (called.DeclaringType == typeof(GameObject) && target == typeof(ChestBehavior)) { replacement = nameof(TryChest); chestChanges++; }
             if (called.DeclaringType == typeof(GameObject) && target == typeof(SpecialObjectAttributes)) { replacement = nameof(TryAttributes); attributesChanges++; }
             if (replacement == null) continue;
             instruction.opcode = OpCodes.Call;
             instruction.operand = AccessTools.Method(typeof(RunVisualSupport), replacement);
         }
-        if (changed != 1 || chestChanges != 1 || attributesChanges != 1) throw new InvalidOperationException("Drone lookup layout changed; refusing partial patch.");
+        if (locatorChanges != 1 || chestChanges != 1 || attributesChanges != 1) throw new InvalidOperationException("Drone lookup layout changed; refusing partial patch.");
         return input;
     }
 
