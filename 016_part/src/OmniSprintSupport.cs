@@ -17,8 +17,8 @@ public class OmniSprintSupport : BaseUnityPlugin
     class MercFacing
     {
         /// <summary>
-        /// The default value has changed false, so Restore does nothing when the prefix returned
-        /// early.
+        /// A default Saved has changed set to false, so Restore does nothing when the prefix
+        /// returned early.
         /// </summary>
         struct Saved { public bool changed; public Vector3 move; }
         [HarmonyPrefix]
