@@ -35,11 +35,10 @@ public sealed class JunkDroneRandomItems : BaseUnityPlugin
             // Resolve the required methods up front; if any is missing, log
             // and restore native behavior instead of introducing a random failure.
             var method = AccessTools.Method(typeof(EntityStates.Drone.DroneJunk.Surprise), "DropTempItemServer", new[] { typeof(Vector3) });
-            var droplet = typeof(PickupDropletController).GetMethod(nameof(PickupDropletController.CreatePickupDroplet), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static, null, new[] { typeof(GenericPickupController.CreatePickupInfo), typeof(Vector3), typeof(Vector3) }, null);
-            if (method == null || droplet == null || spawn == null || commandEnabled == null) throw new MissingMethodException("Required native junk drone drop API not found.");
+            if (method == null || spawnInfo == null || spawn == null || commandEnabled == null) throw new MissingMethodException("Required native junk drone drop API not found.");
             // The droplet creator is patched before the drone method, and any failure in either
             // undoes both through UnpatchSelf.
-            harmony.Patch(droplet, transpiler: new HarmonyMethod(typeof(JunkDroneRandomItems), nameof(FilterDropletCommand)));
+            harmony.Patch(spawnInfo, transpiler: new HarmonyMethod(typeof(JunkDroneRandomItems), nameof(FilterDropletCommand)));
             harmony.Patch(method, transpiler: new HarmonyMethod(typeof(JunkDroneRandomItems), nameof(ScopeJunkDrop)));
             Logger.LogInfo("Ready: host junk drone items stay random under Command. Client-only sessions use native behavior.");
             // The dispenser patch is optional: its failure is logged while the junk drone patches
